@@ -5,7 +5,6 @@ using System.Globalization;
 using RalraVik;
 using RalraVik.Audio;
 using RalraVik.Games.AndarBahar.Runtime;
-using RalraVik.Games.Aviator.Runtime;
 using RalraVik.Games.Runtime;
 using RalraVik.Networking;
 using Newtonsoft.Json.Linq;

@@ -2,9 +2,7 @@ using UnityEngine.UI;
 using System.Collections.Generic;
 using UnityEngine;
 using LobbyScripts;
-using SimpleInfiniteScroll;
 using Newtonsoft.Json;
-using DG.Tweening;
 using UnityEngine.EventSystems;
 
 /// <summary>
