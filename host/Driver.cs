@@ -23,14 +23,15 @@ namespace RalraVik.Host
         /// <summary>Runs frames for the given seconds.</summary>
         public void Wait(float seconds)
         {
-            int frames = Math.Max(1, (int)Math.Ceiling(seconds / Frame));
-            for (int i = 0; i < frames; i++) Step();
+            double until = UnityPlayer.Clock + seconds - 1e-4;
+            do Step(); while (UnityPlayer.Clock < until);
         }
 
         /// <summary>Runs frames until the condition holds; false when the time ran out first.</summary>
         public bool WaitUntil(Func<bool> condition, float timeoutSeconds)
         {
-            for (float t = 0; t < timeoutSeconds; t += Frame)
+            double until = UnityPlayer.Clock + timeoutSeconds;
+            while (UnityPlayer.Clock < until)
             {
                 if (condition()) return true;
                 Step();
@@ -38,10 +39,22 @@ namespace RalraVik.Host
             return condition();
         }
 
+        private readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+        private double lastStep;
+
+        /// <summary>Runs one frame; in real time it waits out the frame and passes the time that really went by.</summary>
         public void Step()
         {
-            UnityPlayer.Step(Frame);
-            if (RealTime) Thread.Sleep((int)(Frame * 1000));
+            if (!RealTime)
+            {
+                UnityPlayer.Step(Frame);
+                return;
+            }
+            double wait = lastStep + Frame - clock.Elapsed.TotalSeconds;
+            if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
+            double now = clock.Elapsed.TotalSeconds;
+            UnityPlayer.Step((float)Math.Min(now - lastStep, 0.25));
+            lastStep = now;
         }
 
         private void Flush()

@@ -20,6 +20,7 @@ namespace RalraVik.Host
         {
             string firstScene = Setting(args, "--scene", "RALRAVIK_SCENE", "01_Login");
             Scenes.Install();
+            Startup.Configure(Setting(args, "--server", "RALRAVIK_SERVER", "http://127.0.0.1:5080"), Setting(args, "--token", "RALRAVIK_TOKEN", "player-1"));
             var driver = new Driver { RealTime = true };
             SceneManager.Load(firstScene);
             Console.WriteLine("Scene " + SceneManager.GetActiveScene().name + ". " + Help);

@@ -45,5 +45,16 @@ public enum BalanceWriteSource
     BetSettled,
     TakeSettled,
     Transfer,
-    Compatibility
+    Compatibility,
+    Server,
+    Payout,
+    ServerSnapshot,
+    BetMutation,
+    AuthoritativeGameOrSettlement,
+    BetResult,
+    Snapshot,
+    WalletSettlement,
+    GameStateRestore,
+    GameResult,
+    GamePayout
 }

@@ -638,7 +638,7 @@ namespace RalraVik.Networking
         /// <summary>
         /// The payload object is modified in place: a "command" field is added to it.
         /// </summary>
-        public void SendGameCommand(string command, JObject payload, string requestId = null)
+        public void SendGameCommand(string command, JObject payload = null, string requestId = null)
         {
             if (!IsGameRegistered || string.IsNullOrEmpty(CurrentGameId))
             {
