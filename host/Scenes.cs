@@ -12,6 +12,15 @@ namespace RalraVik.Host
         {
             ["01_Login"] = Login,
             ["02_MainLobby"] = SceneKit.Basics,
+            [SevenUpDownScene.Name] = SevenUpDownScene.Build,
+            [AndarBaharScene.Name] = AndarBaharScene.Build,
+            [TripleFunScene.Name] = TripleFunScene.Build,
+            [FunRouletteScene.Name] = FunRouletteScene.Build,
+            [FunTargetScene.Name] = FunTargetScene.Build,
+            [BingoScene.Name] = BingoScene.Build,
+            [NoHoldScene.Name] = NoHoldScene.Build,
+            [SuperGoldenWheelScene.Name] = SuperGoldenWheelScene.Build,
+            [AviatorScene.Name] = AviatorScene.Build,
         };
 
         /// <summary>Hands scene building to the stand-in player.</summary>

@@ -11,7 +11,12 @@ namespace GameServer
         {
             return new List<IGameRounds>
             {
-                // new RalraVikRounds(),  one line per game
+                new SevenUpDownRounds(),
+                new AndarBaharRounds(),
+                new TripleFunRounds(),
+                new FunRouletteRounds(),
+                new FunTargetRounds(),
+                new BingoRounds(),
             };
         }
     }
