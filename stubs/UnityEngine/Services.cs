@@ -93,9 +93,9 @@ namespace UnityEngine
 
     /// <summary>
     /// Loads what the project ships under a Resources folder, copied to "Resources" beside the program:
-    /// a ScriptableObject from PATH.json (fields by name, Unity-object fields by resource path or a blank
-    /// placeholder named by the text), an AudioClip from PATH.wav, other assets as blank placeholders
-    /// when a file of that path exists. Anything else is null, as in Unity.
+    /// a ScriptableObject from PATH.json (fields by name, Unity-object fields by resource path), an
+    /// AudioClip from PATH.wav, other assets as blank placeholders when a file of that path exists.
+    /// Anything else is null, as in Unity.
     /// </summary>
     public static class Resources
     {
@@ -213,7 +213,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>An asset field is written as its resource path; a missing one becomes a blank placeholder of that name.</summary>
+        /// <summary>An asset field is written as its resource path; a path with nothing behind it is null, as in Unity.</summary>
         private sealed class ObjectReferenceConverter : JsonConverter
         {
             public override bool CanConvert(Type t) { return typeof(Object).IsAssignableFrom(t) && !typeof(Component).IsAssignableFrom(t) && !typeof(ScriptableObject).IsAssignableFrom(t); }
@@ -222,15 +222,7 @@ namespace UnityEngine
 
             public override object ReadJson(JsonReader reader, Type type, object existing, JsonSerializer serializer)
             {
-                if (reader.TokenType != JsonToken.String) return null;
-                string path = (string)reader.Value;
-                if (string.IsNullOrEmpty(path)) return null;
-                Object loaded = Resources.Load(path, type);
-                if (loaded != null) return loaded;
-                if (type.IsAbstract) return null;
-                var placeholder = (Object)Activator.CreateInstance(type, true);
-                placeholder.name = Path.GetFileName(path);
-                return placeholder;
+                return reader.TokenType == JsonToken.String && !string.IsNullOrEmpty((string)reader.Value) ? Resources.Load((string)reader.Value, type) : null;
             }
         }
     }
@@ -249,7 +241,6 @@ namespace UnityEngine.Events
         internal readonly List<Delegate> Listeners = new List<Delegate>();
         public void RemoveAllListeners() { Listeners.Clear(); }
         public int GetPersistentEventCount() { return 0; }
-        protected void InvokeAll(params object[] args) { foreach (Delegate d in Listeners.ToArray()) d.DynamicInvoke(args); }
     }
 
     public class UnityEvent : UnityEventBase
