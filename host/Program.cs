@@ -14,7 +14,7 @@ namespace RalraVik.Host
     public static class Program
     {
         private const string Help =
-            "commands: scene NAME | tap NAME | hold NAME SECONDS | point NAME | leave | type NAME TEXT | key KEY | wait SECONDS | texts | text NAME | quit";
+            "commands: scene NAME | tap NAME | hold NAME SECONDS | point NAME | leave | type NAME TEXT | key KEY | wait SECONDS | texts | text NAME | example aviator | quit";
 
         public static int Main(string[] args)
         {
@@ -65,6 +65,7 @@ namespace RalraVik.Host
                     case "type": driver.Type(arg, parts.Length > 2 ? parts[2] : string.Empty); break;
                     case "key": driver.Key((KeyCode)Enum.Parse(typeof(KeyCode), arg, true)); break;
                     case "wait": driver.Wait(Seconds(arg)); break;
+                    case "example" when arg == "aviator": AviatorExample.Run(driver); break;
                     case "text": Console.WriteLine(arg + ": " + Driver.TextOf(arg)); break;
                     case "texts":
                         foreach (var pair in Driver.Texts()) Console.WriteLine(pair.Key + ": " + pair.Value.Replace("\n", " / "));

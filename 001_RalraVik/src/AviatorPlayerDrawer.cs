@@ -252,8 +252,9 @@ public sealed class AviatorPlayerDrawer : MonoBehaviour
     {
         if (panel == null) return;
         // If the user manually resized the authored panel, remember the current
-        // closed/open edge positions before the next animation begins.
-        if (open && !value) CaptureAuthoredLayout();
+        // closed/open edge positions before the next animation begins; only once the
+        // open slide has finished, as mid-slide the panel is short of its open spot.
+        if (open && !value && motion == null) CaptureAuthoredLayout();
         open = value;
         // A new slide replaces a running one and starts from the panel's current position, so two
         // coroutines never drive the panel at once.
