@@ -74,11 +74,15 @@ namespace RalraVik.Games.SevenUpDownCards {
         private static void InstallForOriginalScene() {
             // The controller installs itself only in the scene with this name, and only when none
             // exists yet. It attaches to "Main" when that object is present.
+            // The hook runs only after the first scene, so a later load of the scene (from the lobby)
+            // installs through sceneLoaded.
+            SceneManager.sceneLoaded -= InstallOnSceneLoaded; SceneManager.sceneLoaded += InstallOnSceneLoaded;
             if (!string.Equals(SceneManager.GetActiveScene().name, "seven-up-down-sc", StringComparison.OrdinalIgnoreCase)) return;
             if (FindFirstObjectByType<SudCardGameController>() != null) return;
             GameObject owner = GameObject.Find("Main") ?? new GameObject("SUD Runtime");
             owner.AddComponent<SudCardGameController>();
         }
+        private static void InstallOnSceneLoaded(Scene scene, LoadSceneMode mode) { InstallForOriginalScene(); }
         public void ConfigureVisualAssets(Sprite back, Sprite joker, Sprite[] faces, Sprite chipNormal, Sprite chipGlow, Sprite chipDisabled, Sprite actionNormal, Sprite actionGlow, Sprite actionSelected, Sprite actionDisabled, Sprite cancelNormal, Sprite cancelGlow, Sprite cancelDisabled, Sprite timerNormal, Sprite timerGlowValue, Sprite timerRed, Texture2D loader) {
             cardBackSprite=back; jokerSprite=joker; cardFaceSprites=faces??new Sprite[52];
             chipNormalSprite=chipNormal; chipGlowSprite=chipGlow; chipDisabledSprite=chipDisabled;
