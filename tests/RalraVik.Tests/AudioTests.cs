@@ -27,6 +27,15 @@ namespace RalraVik.Tests
             Assert.Null(music.clip);
         }
 
+        [Fact]
+        public void ButtonPressPlaysTheButtonClip()
+        {
+            Driver driver = Play.Start("seven-up-down-sc");
+            driver.Wait(0.2f);
+            driver.Tap("close-btn");
+            Assert.Same(Profile("SevenUpDown").button, Source("Recovered One Shots").Played.LastOrDefault());
+        }
+
         [Theory]
         [InlineData("seven-up-down-sc", "SevenUpDown")]
         [InlineData("andar-bahar-sc", "AndarBahar")]
