@@ -176,6 +176,7 @@ public class Bingo : MonoBehaviour
     {
         RecoveredGameAudio.StopRoundLoop();
         StopAllCoroutines();
+        BalanceService.Instance?.ReleaseGameReservations("2");
     }
 
     public void AddBet1() => AddBet(0);
@@ -250,6 +251,7 @@ public class Bingo : MonoBehaviour
         Array.Clear(resetSlipOnNextTap, 0, resetSlipOnNextTap.Length);
         activeBetRoundId = null;
         localBetsDirty = false;
+        BalanceService.Instance?.ReleaseReservation("2", "round");
         RefreshBetUI();
         SetMessage("Bets cleared.");
     }
@@ -965,7 +967,7 @@ public class Bingo : MonoBehaviour
                     betAmounts[index] = balanceResponse.round?.bets != null && index < balanceResponse.round.bets.Count
                         ? Mathf.Max(0, balanceResponse.round.bets[index])
                         : 0;
-                    resetSlipOnNextTap[index] = false;
+                    resetSlipOnNextTap[index] = true;
                 }
 
                 lastDrawnNumbers = balanceResponse.round.drawn.Take(5).ToList();
