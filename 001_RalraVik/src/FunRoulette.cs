@@ -333,6 +333,8 @@ public sealed class FunRoulette : MonoBehaviour
         StopWheelAudio();
         RecoveredGameAudio.StopRoundLoop();
         RecoveredGameAudio.StopBackgroundMusic();
+        // Stakes never confirmed leave with the scene, so other games see the whole balance.
+        BalanceService.Instance?.ReleaseGameReservations(GameId);
         if (session == null)
         {
             return;
@@ -490,7 +492,8 @@ public sealed class FunRoulette : MonoBehaviour
         bool roundClockEnded = roundClockDeadline > 0 && server > roundClockDeadline + 1200;
         // The recovery request is skipped during a spin and throttled to once every 2 s.
         if (!spinActive && (phaseEnded || roundClockEnded) &&
-            session != null && session.IsAuthenticated && Time.realtimeSinceStartup >= nextStateRecoveryAt)
+            session != null && session.IsAuthenticated && session.IsGameRegistered &&
+            Time.realtimeSinceStartup >= nextStateRecoveryAt)
         {
             nextStateRecoveryAt = Time.realtimeSinceStartup + 2f;
             session.SendGameCommand("request-state", new JObject());
@@ -2531,7 +2534,10 @@ public sealed class FunRoulette : MonoBehaviour
             resultOutcomeAudioRoundId = nextRound;
             resultOutcomeAudioPlayed = false;
             roundId = nextRound;
+            // A stake the ended round never confirmed is no longer held from the balance.
+            BalanceService.Instance?.ReleaseReservation(GameId, "round");
             confirmed = false;
+            RefreshBalancePreview();
             commandPending = false;
             pendingRequestId = string.Empty;
             if (!awaitingTake)
