@@ -70,6 +70,7 @@ public sealed class TripleFun : MonoBehaviour
     private Coroutine groupHighlightRoutine;
     private SpriteRenderer highlightedGroupControl;
     private int lastCountdownSecond = -1;
+    private string lastStatusMessage;
     private string lastSettledRoundId = string.Empty;
     private string spinAudioRoundId = string.Empty;
     private int lastHandledFrame = -1;
@@ -646,6 +647,7 @@ public sealed class TripleFun : MonoBehaviour
         }
         betMarkers.Hide(selectedBetIndex);
         SetText("CurrentBetValue", TotalBet.ToString("0.##", CultureInfo.InvariantCulture));
+        RefreshBalancePreview();
         selectedBetIndex = -1;
     }
 
@@ -672,6 +674,8 @@ public sealed class TripleFun : MonoBehaviour
         }
 
         previousBetAvailable = false;
+        BalanceService.Instance?.TryReserve(GameId, "round", total, out _);
+        RefreshBalancePreview();
         SetText("CurrentBetValue", total.ToString("0.##", CultureInfo.InvariantCulture));
     }
 
@@ -1044,9 +1048,9 @@ public sealed class TripleFun : MonoBehaviour
             {
                 lastSettledRoundId = roundId;
                 pendingPayout = Math.Max(0d, payout);
-                // The confirmed stake has already left the authoritative wallet. Remove
-                // it from the displayed SCORE and animate it into the separate WIN field.
-                displayedBalance = Math.Max(0d, balance - pendingPayout);
+                // The win is not in the wallet until it is taken: SCORE stays at the balance and
+                // the take animates the separate WIN field into it.
+                displayedBalance = balance;
                 SetText("ScoreText", displayedBalance.ToString("0.00", CultureInfo.InvariantCulture));
                 SetText("WinScoreText", FormatWinnerAmount(pendingPayout));
                 previousBetAvailable = payout <= 0d && previousBets.Count > 0;
@@ -1082,7 +1086,7 @@ public sealed class TripleFun : MonoBehaviour
                 confirmed = true;
                 commandPending = false;
                 pendingPayout = payout;
-                displayedBalance = Math.Max(0d, balance - pendingPayout);
+                displayedBalance = balance;
                 SetText("ScoreText", displayedBalance.ToString("0.00", CultureInfo.InvariantCulture));
                 SetText("WinScoreText", FormatWinnerAmount(pendingPayout));
             }
@@ -1173,10 +1177,6 @@ public sealed class TripleFun : MonoBehaviour
         resultTriple = Mathf.Abs(triple) % 1000;
         resultDouble = resultTriple % 100;
         resultSingle = resultTriple % 10;
-        // Spin each wheel from its currently visible angle.
-        if (innerWheel != null) innerStart = innerWheel.localEulerAngles;
-        if (middleWheel != null) middleStart = middleWheel.localEulerAngles;
-        if (outerWheel != null) outerStart = outerWheel.localEulerAngles;
         spinning = true;
         resultWheelZoomed = wheelZoomEnabled;
         SetCenterBallSpinning(true);
@@ -1443,7 +1443,12 @@ public sealed class TripleFun : MonoBehaviour
 
     private void UpdateStatusMessage(int countdownSecond)
     {
-        SetText("MessageText", TripleFunMessageManager.Status(phase, countdownSecond));
+        // Written only when the status changes, so a message shown in between (a refused or an
+        // accepted bet) stays until then.
+        string status = TripleFunMessageManager.Status(phase, countdownSecond);
+        if (status == lastStatusMessage) return;
+        lastStatusMessage = status;
+        SetText("MessageText", status);
     }
 
     private void PlayWheelSetAnimation(string clipName)

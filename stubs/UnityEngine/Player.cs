@@ -53,7 +53,9 @@ namespace UnityEngine
         {
             if (messages.TryGetValue((type, message), out MethodInfo cached)) return cached;
             MethodInfo found = null;
-            for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(object) && found == null; t = t.BaseType)
+            // Only scripts get messages: a built-in component's method of that name (Animator.Update) is none.
+            bool builtIn = type.Assembly == typeof(Behaviour).Assembly && !typeof(MonoBehaviour).IsAssignableFrom(type);
+            for (Type t = builtIn ? null : type; t != null && t != typeof(MonoBehaviour) && t != typeof(object) && found == null; t = t.BaseType)
             {
                 found = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
                     .Where(x => x.Name == message && x.GetParameters().Length <= 1).OrderBy(x => x.GetParameters().Length).FirstOrDefault();
