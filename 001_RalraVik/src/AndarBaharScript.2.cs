@@ -1221,6 +1221,8 @@ public sealed class AndarBaharScript : MonoBehaviour
             }
             ResetRoundStateForNewBettingRound();
             RestoreBetTargetScales();
+            // The offer is judged by the incoming round's phase, which ApplyPhase would set only later.
+            phase = incomingPhase;
             if (previousBetAvailable && bets.Count == 0 && CanPlaceOrConfirmBet())
             {
                 SetText("BetOkBtnTxt", "Prev Bet");
@@ -1432,7 +1434,8 @@ public sealed class AndarBaharScript : MonoBehaviour
             {
                 characterWithCard.SetActive(false);
             }
-            if (!resultCardsDismissed)
+            // The cards this round's deal showed stay; the server's cards fill in a result shown without a deal.
+            if (!resultCardsDismissed && completedDealRoundId != roundId)
             {
                 RestoreResultCards(data);
             }
