@@ -111,6 +111,7 @@ public class FunTargetScript : RecoveredCasinoSceneController
     private double canonicalTimerDeadlineMs;
     private double canonicalTimerServerTimeMs;
     private float nextV2StateResyncAt;
+    private float heldMessageUntil;
 
     /// <summary>
     /// Packets without a gameId are accepted as belonging to this game.
@@ -466,7 +467,8 @@ public class FunTargetScript : RecoveredCasinoSceneController
 
     private void RefreshApprovedMessage()
     {
-        SetApprovedMessage(CurrentApprovedMessage());
+        if (Time.unscaledTime >= heldMessageUntil)
+            SetApprovedMessage(CurrentApprovedMessage());
     }
 
     /// <summary>
@@ -896,7 +898,8 @@ public class FunTargetScript : RecoveredCasinoSceneController
         {
             ["number"] = number,
             ["winNo"] = number,
-            ["imagenumber"] = result?["imageNumber"]?.Value<int>() ?? number,
+            // The settled path converts an already converted result again, which holds "imagenumber".
+            ["imagenumber"] = (result?["imageNumber"] ?? result?["imagenumber"])?.Value<int>() ?? number,
             ["winX"] = multiplier >= 18d ? "2X" : "1X",
             ["roundId"] = result?["roundId"]?.ToString() ?? string.Empty
         };
@@ -977,7 +980,15 @@ public class FunTargetScript : RecoveredCasinoSceneController
             : fallback;
     }
 
-    protected override string FilterMessageText(string requested) => CurrentApprovedMessage();
+    /// <summary>
+    /// A requested notice (a refusal, the lock, loading or confirming) is shown and held for two
+    /// seconds against the every-frame refresh; a request for the approved status ends the hold.
+    /// </summary>
+    protected override string FilterMessageText(string requested)
+    {
+        heldMessageUntil = requested == CurrentApprovedMessage() ? 0f : Time.unscaledTime + 2f;
+        return requested;
+    }
 
     private string CurrentApprovedMessage()
     {

@@ -33,7 +33,8 @@ namespace UnityEngine
         internal static object Send(object target, string message, params object[] args)
         {
             MethodInfo m = FindMessage(target.GetType(), message);
-            if (m == null) return null;
+            // A method that wants more arguments than the message has is no handler of it (Animator.Update(float) is no Update).
+            if (m == null || m.GetParameters().Length > args.Length) return null;
             try
             {
                 object result = m.Invoke(target, m.GetParameters().Length == args.Length ? args : null);
