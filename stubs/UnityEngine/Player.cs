@@ -33,8 +33,7 @@ namespace UnityEngine
         internal static object Send(object target, string message, params object[] args)
         {
             MethodInfo m = FindMessage(target.GetType(), message);
-            // A method that wants more arguments than the message has is no handler of it (Animator.Update(float) is no Update).
-            if (m == null || m.GetParameters().Length > args.Length) return null;
+            if (m == null) return null;
             try
             {
                 object result = m.Invoke(target, m.GetParameters().Length == args.Length ? args : null);
