@@ -34,7 +34,7 @@ namespace RalraVik.Host
             }) { IsBackground = true };
             reader.Start();
 
-            while (!Application.QuitRequested)
+            while (true)
             {
                 if (lines.TryTake(out string line))
                 {

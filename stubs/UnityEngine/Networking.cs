@@ -43,8 +43,6 @@ namespace UnityEngine.Networking
 
         public const string kHttpVerbGET = "GET";
         public const string kHttpVerbPOST = "POST";
-        public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbDELETE = "DELETE";
 
         private static readonly HttpClient client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         private readonly Dictionary<string, string> headers = new Dictionary<string, string>();
@@ -67,19 +65,8 @@ namespace UnityEngine.Networking
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public bool isDone { get; private set; }
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
 
         public static UnityWebRequest Get(string uri) { return new UnityWebRequest(uri, kHttpVerbGET) { downloadHandler = new DownloadHandlerBuffer() }; }
-
-        public static UnityWebRequest Post(string uri, string postData, string contentType)
-        {
-            return new UnityWebRequest(uri, kHttpVerbPOST)
-            {
-                downloadHandler = new DownloadHandlerBuffer(),
-                uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? string.Empty)) { contentType = contentType },
-            };
-        }
 
         public static string EscapeURL(string s) { return Uri.EscapeDataString(s ?? string.Empty); }
 

@@ -32,19 +32,6 @@ namespace UnityEngine
         protected override Vector3 LocalSize { get { return size; } }
     }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        protected override Vector3 LocalCenter { get { return center; } }
-        protected override Vector3 LocalSize { get { return Vector3.one * radius * 2f; } }
-    }
-
-    public class MeshCollider : Collider
-    {
-        protected override Vector3 LocalSize { get { Bounds? b = GetComponent<MeshFilter>()?.sharedMesh?.bounds; return b?.size ?? Vector3.one; } }
-    }
-
     /// <summary>A 2D collider, lying in the plane of its transform's z.</summary>
     public class Collider2D : Behaviour
     {
@@ -72,14 +59,6 @@ namespace UnityEngine
         public Vector2 size { get; set; } = Vector2.one;
         protected override Vector2 LocalSize { get { return size; } }
     }
-
-    public class CircleCollider2D : Collider2D
-    {
-        public float radius { get; set; } = 0.5f;
-        protected override Vector2 LocalSize { get { return Vector2.one * radius * 2f; } }
-    }
-
-    public class PolygonCollider2D : Collider2D { }
 
     public struct RaycastHit
     {
@@ -166,10 +145,8 @@ namespace UnityEngine
 
     public struct Touch
     {
-        public int fingerId { get; set; }
         public Vector2 position { get; set; }
         public TouchPhase phase { get; set; }
-        public int tapCount { get; set; }
     }
 
     /// <summary>
@@ -187,13 +164,8 @@ namespace UnityEngine
         private static string typed = string.Empty;
 
         public static Vector3 mousePosition { get; private set; } = new Vector3(-1, -1, 0);
-        public static bool mousePresent { get { return true; } }
         public static int touchCount { get { return 0; } }
-        public static bool touchSupported { get { return false; } }
-        public static bool multiTouchEnabled { get; set; }
         public static string inputString { get { return typed; } }
-        public static bool anyKey { get { return held.Count > 0; } }
-        public static bool anyKeyDown { get { return down.Count > 0; } }
         public static Touch GetTouch(int index) { throw new ArgumentException("Index out of bounds."); }
 
         /// <summary>True while the driver has placed the pointer on the screen.</summary>
@@ -203,8 +175,6 @@ namespace UnityEngine
         public static bool GetMouseButtonUp(int button) { return up.Contains(KeyCode.Mouse0 + button); }
         public static bool GetMouseButton(int button) { return held.Contains(KeyCode.Mouse0 + button); }
         public static bool GetKeyDown(KeyCode key) { return down.Contains(key); }
-        public static bool GetKeyUp(KeyCode key) { return up.Contains(key); }
-        public static bool GetKey(KeyCode key) { return held.Contains(key); }
 
         /// <summary>Driver: moves the pointer to a screen position.</summary>
         public static void MovePointer(Vector2 screen) { pending.Enqueue(() => { mousePosition = new Vector3(screen.x, screen.y, 0); PointerPresent = true; }); }

@@ -141,20 +141,6 @@ namespace UnityEngine
             while (Clock < until) Step(frame);
         }
 
-        /// <summary>Runs frames until the condition holds or the time is up; true when it held.</summary>
-        public static bool RunUntil(Func<bool> condition, float timeoutSeconds, float frame = 1f / 30f, bool realTime = false)
-        {
-            double until = Clock + timeoutSeconds;
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (realTime ? watch.Elapsed.TotalSeconds > timeoutSeconds : Clock >= until) return false;
-                Step(frame);
-                if (realTime) System.Threading.Thread.Sleep((int)(frame * 1000));
-            }
-            return true;
-        }
-
         private static IEnumerable<Behaviour> Ordered()
         {
             behaviours.RemoveAll(b => b.destroyed);
@@ -224,13 +210,9 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float smoothDeltaTime { get { return deltaTime; } }
         public static float realtimeSinceStartup { get; private set; }
-        public static double timeAsDouble { get { return UnityPlayer.Clock; } }
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeSinceLevelLoad { get { return time; } }
 
         internal static void Advance(float delta, double clock)
         {
@@ -251,8 +233,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { Seconds = seconds; }
     }
 
-    public class WaitForEndOfFrame : YieldInstruction { }
-    public class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -289,7 +269,6 @@ namespace UnityEngine
     {
         public virtual bool isDone { get; internal set; }
         public float progress { get { return isDone ? 1f : 0f; } }
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed;
         internal void Complete() { isDone = true; completed?.Invoke(this); }
     }

@@ -19,7 +19,6 @@ namespace UnityEngine
     public enum TextAlignment { Left, Center, Right }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8 }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     public class Texture : Object
     {
@@ -43,10 +42,7 @@ namespace UnityEngine
         }
         public TextureFormat format { get; }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) { return pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)]; }
-        public void SetPixels(Color[] colors) { Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length)); }
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < Math.Min(colors.Length, pixels.Length); i++) pixels[i] = colors[i]; }
-        public Color[] GetPixels() { return (Color[])pixels.Clone(); }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
@@ -97,12 +93,10 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public Texture mainTexture { get; set; }
-        public int renderQueue { get; set; }
         private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
         public void SetColor(string name, Color value) { properties[name] = value; }
         public void SetFloat(string name, float value) { properties[name] = value; }
         public float GetFloat(string name) { return properties.TryGetValue(name, out object v) && v is float f ? f : 0f; }
-        public bool HasProperty(string name) { return properties.ContainsKey(name); }
     }
 
     public class Mesh : Object
@@ -135,13 +129,10 @@ namespace UnityEngine
     {
         private Material shared;
         public bool enabled { get; set; } = true;
-        public bool isVisible { get { return enabled && gameObject.activeInHierarchy; } }
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
         public Material sharedMaterial { get { return shared; } set { shared = value; } }
         public Material material { get { return shared ?? (shared = new Material((Shader)null)); } set { shared = value; } }
-        public Material[] sharedMaterials { get { return shared == null ? new Material[0] : new[] { shared }; } set { shared = value?.FirstOrDefault(); } }
         public virtual Bounds localBounds { get { return new Bounds(Vector3.zero, Vector3.one); } }
         public virtual Bounds bounds
         {
@@ -199,7 +190,6 @@ namespace UnityEngine
         public TextAnchor anchor { get; set; }
         public TextAlignment alignment { get; set; }
         public int fontSize { get; set; }
-        public float characterSize { get; set; } = 1f;
         public FontStyle fontStyle { get; set; }
         public Font font { get; set; }
     }
@@ -218,14 +208,8 @@ namespace UnityEngine
 
         public bool orthographic { get; set; } = true;
         public float orthographicSize { get; set; } = 5f;
-        public float fieldOfView { get; set; } = 60f;
         public float depth { get; set; }
-        public Color backgroundColor { get; set; }
-        public CameraClearFlags clearFlags { get; set; }
-        public int cullingMask { get; set; } = -1;
         public float aspect { get { return (float)Screen.width / Screen.height; } }
-        public int pixelWidth { get { return Screen.width; } }
-        public int pixelHeight { get { return Screen.height; } }
 
         private float PixelsPerUnit { get { return Screen.height / (2f * orthographicSize); } }
 
@@ -247,7 +231,6 @@ namespace UnityEngine
             return new Ray(origin, Vector3.forward);
         }
 
-        public Vector3 WorldToViewportPoint(Vector3 world) { Vector3 s = WorldToScreenPoint(world); return new Vector3(s.x / Screen.width, s.y / Screen.height, s.z); }
     }
 
     public sealed class AnimationClip : Object
@@ -266,7 +249,6 @@ namespace UnityEngine
         public float time { get; set; }
         public float length { get { return clip?.length ?? 0f; } }
         public bool enabled { get; set; }
-        public float weight { get; set; }
     }
 
     /// <summary>Legacy animation: keeps its clips and which one plays.</summary>
@@ -275,7 +257,6 @@ namespace UnityEngine
         private readonly List<AnimationState> states = new List<AnimationState>();
         private string playing;
         public AnimationClip clip { get; set; }
-        public bool playAutomatically { get; set; } = true;
         public WrapMode wrapMode { get; set; }
         public bool isPlaying { get { return playing != null; } }
 
@@ -283,17 +264,15 @@ namespace UnityEngine
         public AnimationClip GetClip(string clipName) { return states.FirstOrDefault(s => s.name == clipName)?.clip; }
         public AnimationState this[string stateName] { get { return states.FirstOrDefault(s => s.name == stateName); } }
         public IEnumerator GetEnumerator() { return states.ToArray().GetEnumerator(); }
-        public int GetClipCount() { return states.Count; }
         public bool Play() { playing = clip?.name ?? states.FirstOrDefault()?.name ?? string.Empty; return true; }
         public bool Play(string name) { if (this[name] == null) return false; playing = name; return true; }
         public void Stop() { playing = null; }
         public void Stop(string name) { if (playing == name) playing = null; }
         public bool IsPlaying(string name) { return playing == name; }
-        public void Rewind() { }
-        public void Sample() { }
     }
 
-    public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips { get; set; } = new AnimationClip[0]; }
+
+    public class RuntimeAnimatorController : Object { }
 
     /// <summary>Animator: keeps the state it was told to play and its parameters.</summary>
     public class Animator : Behaviour
@@ -301,7 +280,6 @@ namespace UnityEngine
         private readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
         public string PlayingState { get; private set; }
         public int PlayingStateHash { get; private set; }
         public void Play(string stateName) { Play(stateName, -1, 0f); }
@@ -310,12 +288,7 @@ namespace UnityEngine
         public void Play(int stateNameHash, int layer, float normalizedTime) { PlayingStateHash = stateNameHash; }
         public void Rebind() { PlayingState = null; }
         public void Update(float deltaTime) { }
-        public void SetTrigger(string name) { parameters[name] = true; }
-        public void ResetTrigger(string name) { parameters.Remove(name); }
-        public void SetBool(string name, bool value) { parameters[name] = value; }
-        public bool GetBool(string name) { return parameters.TryGetValue(name, out object v) && v is bool b && b; }
         public void SetFloat(string name, float value) { parameters[name] = value; }
-        public void SetInteger(string name, int value) { parameters[name] = value; }
         public static int StringToHash(string name) { return name == null ? 0 : name.GetHashCode(); }
     }
 
@@ -325,7 +298,6 @@ namespace UnityEngine
         public float length { get; private set; }
         public int frequency { get; private set; } = 44100;
         public int channels { get; private set; } = 1;
-        public int samples { get { return (int)(length * frequency); } }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
@@ -367,12 +339,10 @@ namespace UnityEngine
         public bool loop { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
-        public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float time { get; set; }
         public int priority { get; set; } = 128;
-        public bool ignoreListenerPause { get; set; }
         public bool isPlaying { get { return loop && playingUntil > 0 || UnityPlayer.Clock < playingUntil; } }
 
         public void Play()
@@ -382,12 +352,8 @@ namespace UnityEngine
             playingUntil = UnityPlayer.Clock + Math.Max(clip.length, 1e-3);
         }
         public void Play(ulong delay) { Play(); }
-        public void PlayDelayed(float delay) { Play(); }
         public void PlayOneShot(AudioClip c) { PlayOneShot(c, 1f); }
         public void PlayOneShot(AudioClip c, float volumeScale) { if (c != null) Played.Add(c); }
         public void Stop() { playingUntil = double.NegativeInfinity; }
-        public void Pause() { Stop(); }
-        public void UnPause() { }
-        public static void PlayClipAtPoint(AudioClip c, Vector3 position) { }
     }
 }

@@ -16,9 +16,6 @@ namespace UnityEngine.SceneManagement
         private readonly string nameValue;
         public int handle { get; }
         public string name { get { return nameValue ?? string.Empty; } }
-        public bool isLoaded { get { return IsValid(); } }
-        public int buildIndex { get { return -1; } }
-        public int rootCount { get { return GetRootGameObjects().Length; } }
         public bool IsValid() { return handle != 0; }
 
         public GameObject[] GetRootGameObjects()
@@ -48,9 +45,7 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene> sceneUnloaded;
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount { get { return active.IsValid() ? 1 : 0; } }
         public static Scene GetActiveScene() { return active; }
-        public static Scene GetSceneAt(int index) { return active; }
 
         /// <summary>As in Unity, the load completes at the end of the current frame; before any frame it completes at once.</summary>
         public static void LoadScene(string sceneName)
@@ -60,14 +55,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public static void LoadScene(string sceneName, LoadSceneMode mode) { LoadScene(sceneName); }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName)
-        {
-            var op = new AsyncOperation();
-            LoadScene(sceneName);
-            op.Complete();
-            return op;
-        }
 
         internal static void ProcessPendingLoad()
         {

@@ -20,7 +20,6 @@ namespace UnityEngine
         /// <summary>When false, nothing is printed (the lines still reach Logged).</summary>
         public static bool Echo { get; set; } = true;
         public static event Action<LogType, string> Logged;
-        public static bool isDebugBuild { get { return true; } }
 
         private static void Write(LogType type, object message)
         {
@@ -32,13 +31,10 @@ namespace UnityEngine
 
         public static void Log(object message) { Write(LogType.Log, message); }
         public static void Log(object message, Object context) { Write(LogType.Log, message); }
-        public static void LogFormat(string format, params object[] args) { Write(LogType.Log, string.Format(format, args)); }
         public static void LogWarning(object message) { Write(LogType.Warning, message); }
         public static void LogWarning(object message, Object context) { Write(LogType.Warning, message); }
-        public static void LogWarningFormat(string format, params object[] args) { Write(LogType.Warning, string.Format(format, args)); }
         public static void LogError(object message) { Write(LogType.Error, message); }
         public static void LogError(object message, Object context) { Write(LogType.Error, message); }
-        public static void LogErrorFormat(string format, params object[] args) { Write(LogType.Error, string.Format(format, args)); }
         public static void LogException(Exception e) { Write(LogType.Exception, e); }
         public static void LogException(Exception e, Object context) { Write(LogType.Exception, e); }
     }
@@ -63,21 +59,10 @@ namespace UnityEngine
         public static void Save() { }
     }
 
-    public enum RuntimePlatform { LinuxPlayer, WindowsPlayer, Android, IPhonePlayer }
-
     public static class Application
     {
         public static bool isPlaying { get { return true; } }
         public static bool isFocused { get; set; } = true;
-        public static bool isEditor { get { return false; } }
-        public static bool runInBackground { get; set; }
-        public static int targetFrameRate { get; set; } = -1;
-        public static RuntimePlatform platform { get { return RuntimePlatform.LinuxPlayer; } }
-        public static string persistentDataPath { get { return Path.Combine(Path.GetTempPath(), "RalraVik"); } }
-        public static string version { get { return "1.0"; } }
-        public static event Action quitting;
-        public static bool QuitRequested { get; private set; }
-        public static void Quit() { QuitRequested = true; quitting?.Invoke(); }
         public static void OpenURL(string url) { Debug.Log("OpenURL " + url); }
     }
 
@@ -85,11 +70,7 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi { get { return 96f; } }
-        public static int sleepTimeout { get; set; }
     }
-
-    public static class SleepTimeout { public const int NeverSleep = -1; }
 
     /// <summary>
     /// Loads what the project ships under a Resources folder, copied to "Resources" beside the program:
@@ -172,7 +153,6 @@ namespace UnityEngine
         /// <summary>Every object of a type, inactive ones included.</summary>
         public static T[] FindObjectsOfTypeAll<T>() where T : Object { return Object.FindObjectsByType<T>(FindObjectsInactive.Include, FindObjectsSortMode.None); }
 
-        public static void UnloadUnusedAssets() { }
     }
 
     /// <summary>Unity's JSON: public and [SerializeField] fields, no properties; hands on to Newtonsoft.</summary>
@@ -187,7 +167,6 @@ namespace UnityEngine
 
         public static T FromJson<T>(string json) { return JsonConvert.DeserializeObject<T>(json, Settings); }
         public static object FromJson(string json, Type type) { return JsonConvert.DeserializeObject(json, type, Settings); }
-        public static void FromJsonOverwrite(string json, object target) { JsonConvert.PopulateObject(json, target, Settings); }
         public static string ToJson(object obj) { return JsonConvert.SerializeObject(obj, Settings); }
         public static string ToJson(object obj, bool pretty) { return JsonConvert.SerializeObject(obj, pretty ? Formatting.Indented : Formatting.None, Settings); }
 
@@ -240,7 +219,6 @@ namespace UnityEngine.Events
     {
         internal readonly List<Delegate> Listeners = new List<Delegate>();
         public void RemoveAllListeners() { Listeners.Clear(); }
-        public int GetPersistentEventCount() { return 0; }
     }
 
     public class UnityEvent : UnityEventBase

@@ -18,7 +18,6 @@ namespace UnityEngine
         public Transform parent { get { return parentValue; } set { SetParent(value, true); } }
         public Transform root { get { Transform t = this; while (t.parentValue != null) t = t.parentValue; return t; } }
         public int childCount { get { return Children.Count; } }
-        public bool hasChanged { get; set; }
 
         public Transform GetChild(int index) { return Children[index]; }
         public IEnumerator GetEnumerator() { return Children.ToArray().GetEnumerator(); }
@@ -53,8 +52,6 @@ namespace UnityEngine
             Vector3 local = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(s.x == 0 ? 0 : local.x / s.x, s.y == 0 ? 0 : local.y / s.y, s.z == 0 ? 0 : local.z / s.z);
         }
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-        public Vector3 TransformVector(Vector3 v) { return rotation * Vector3.Scale(lossyScale, v); }
 
         public void Rotate(float x, float y, float z) { Rotate(new Vector3(x, y, z), Space.Self); }
         public void Rotate(float x, float y, float z, Space space) { Rotate(new Vector3(x, y, z), space); }
@@ -66,8 +63,6 @@ namespace UnityEngine
         }
         public void Translate(Vector3 d) { localPosition += localRotation * d; }
         public void Translate(float x, float y, float z) { Translate(new Vector3(x, y, z)); }
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
 
         public void SetParent(Transform newParent) { SetParent(newParent, true); }
 
@@ -110,7 +105,6 @@ namespace UnityEngine
             return current;
         }
 
-        public bool IsChildOf(Transform other) { for (Transform t = this; t != null; t = t.parentValue) if (t == other) return true; return false; }
         public int GetSiblingIndex() { return parentValue == null ? gameObject.scene.RootIndex(gameObject) : parentValue.Children.IndexOf(this); }
         public void SetSiblingIndex(int index)
         {
@@ -119,8 +113,6 @@ namespace UnityEngine
             parentValue.Children.Insert(Mathf.Clamp(index, 0, parentValue.Children.Count), this);
         }
         public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
-        public void SetAsFirstSibling() { SetSiblingIndex(0); }
-        public void DetachChildren() { foreach (Transform c in Children.ToArray()) c.SetParent(null); }
 
         internal void CopyLocalFrom(Transform other)
         {
@@ -157,7 +149,6 @@ namespace UnityEngine
             set { localPosition = new Vector3(value.x, value.y, localPosition.z); }
         }
 
-        public Vector3 anchoredPosition3D { get { return localPosition; } set { localPosition = value; } }
 
         /// <summary>The rect in local space: size from sizeDelta plus the parent's share between the anchors.</summary>
         public Rect rect
@@ -173,11 +164,6 @@ namespace UnityEngine
         public Vector2 offsetMin { get { return anchoredPosition - Vector2.Scale(sizeDelta, pivot); } set { Vector2 max = offsetMax; sizeDelta = max - value; anchoredPosition = value + Vector2.Scale(sizeDelta, pivot); } }
         public Vector2 offsetMax { get { return anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot); } set { Vector2 min = offsetMin; sizeDelta = value - min; anchoredPosition = min + Vector2.Scale(sizeDelta, pivot); } }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            sizeDelta = axis == Axis.Horizontal ? new Vector2(size, sizeDelta.y) : new Vector2(sizeDelta.x, size);
-        }
-
         /// <summary>The four corners in world space, for screen hit tests.</summary>
         public void GetWorldCorners(Vector3[] corners)
         {
@@ -188,6 +174,5 @@ namespace UnityEngine
             corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0));
         }
 
-        public enum Axis { Horizontal, Vertical }
     }
 }

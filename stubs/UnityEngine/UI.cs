@@ -19,8 +19,6 @@ namespace UnityEngine
         public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public Camera worldCamera { get; set; }
-        public float scaleFactor { get; set; } = 1f;
     }
 
     public class CanvasGroup : Behaviour
@@ -59,11 +57,6 @@ namespace UnityEngine.EventSystems
         public Vector2 position { get; set; }
         public Vector2 pressPosition { get; set; }
         public InputButton button { get; set; }
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
-        public int clickCount { get; set; }
-        public int pointerId { get; set; } = -1;
-        public RaycastResult pointerCurrentRaycast { get; set; }
     }
 
     public struct RaycastResult
@@ -72,7 +65,6 @@ namespace UnityEngine.EventSystems
         public float distance { get; set; }
         public int depth { get; set; }
         public Vector2 screenPosition { get; set; }
-        public bool isValid { get { return gameObject != null; } }
     }
 
     /// <summary>
@@ -88,7 +80,6 @@ namespace UnityEngine.EventSystems
 
         public static EventSystem current { get { systems.RemoveAll(s => !s); return systems.FirstOrDefault(s => s.isActiveAndEnabled); } set { } }
         public GameObject currentSelectedGameObject { get; private set; }
-        public bool sendNavigationEvents { get; set; } = true;
 
         private void OnEnable() { if (!systems.Contains(this)) systems.Add(this); }
         private void OnDisable() { systems.Remove(this); }
@@ -100,8 +91,6 @@ namespace UnityEngine.EventSystems
             currentSelectedGameObject = selected;
             selected?.GetComponent<InputField>()?.Select();
         }
-
-        public bool IsPointerOverGameObject() { return Hit(Input.mousePosition).Any(); }
 
         /// <summary>Graphics under the position that take raycasts, the top-most first.</summary>
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> results)
@@ -253,9 +242,6 @@ namespace UnityEngine.UI
         public Material material { get; set; }
         public RectTransform rectTransform { get { return transform as RectTransform ?? gameObject.AddComponent<RectTransform>(); } }
         public Canvas canvas { get { return GetComponentInParent<Canvas>(); } }
-        public void SetAllDirty() { }
-        public void SetVerticesDirty() { }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { color = new Color(color.r, color.g, color.b, alpha); }
 
         /// <summary>The rect in screen pixels: world space maps through the main camera.</summary>
         internal Rect ScreenRect()
@@ -274,22 +260,15 @@ namespace UnityEngine.UI
 
     public class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public Sprite sprite { get; set; }
-        public Sprite overrideSprite { get { return sprite; } set { sprite = value; } }
         public Type type { get; set; }
-        public FillMethod fillMethod { get; set; }
         public float fillAmount { get; set; } = 1f;
-        public bool fillClockwise { get; set; } = true;
-        public int fillOrigin { get; set; }
         public bool preserveAspect { get; set; }
-        public void SetNativeSize() { }
     }
 
     public class RawImage : MaskableGraphic
@@ -305,8 +284,6 @@ namespace UnityEngine.UI
         public int fontSize { get; set; } = 14;
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
-        public bool resizeTextForBestFit { get; set; }
-        public bool supportRichText { get; set; } = true;
     }
 
     public struct Navigation
@@ -353,7 +330,6 @@ namespace UnityEngine.UI
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
         public Graphic graphic { get; set; }
         public bool isOn { get { return on; } set { if (on == value) return; on = value; onValueChanged.Invoke(value); } }
-        public void SetIsOnWithoutNotify(bool value) { on = value; }
         public void OnPointerClick(PointerEventData eventData) { if (IsInteractable()) isOn = !isOn; }
     }
 
@@ -400,8 +376,6 @@ namespace UnityEngine.UI
             if (notify) onValueChanged.Invoke(value);
         }
 
-        public void ActivateInputField() { Select(); }
-        public void DeactivateInputField() { Deselect(); }
         internal void Select() { isFocused = true; caretPosition = value.Length; }
         internal void Deselect() { if (isFocused) { isFocused = false; onEndEdit.Invoke(value); } }
         public void OnPointerClick(PointerEventData eventData) { if (IsInteractable()) EventSystem.current?.SetSelectedGameObject(gameObject); }
@@ -435,7 +409,6 @@ namespace TMPro
     public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, Midline = 4610, Capline = 8706 }
     public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
     public enum VerticalAlignmentOptions { Top = 256, Middle = 512, Bottom = 1024, Baseline = 2048, Geometry = 4096, Capline = 8192 }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
     public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16 }
 
     public class TMP_FontAsset : ScriptableObject
@@ -450,25 +423,15 @@ namespace TMPro
         public virtual string text { get { return value; } set { this.value = value ?? string.Empty; } }
         public TMP_FontAsset font { get; set; }
         public Material fontSharedMaterial { get; set; }
-        public Material fontMaterial { get { return fontSharedMaterial; } set { fontSharedMaterial = value; } }
         public float fontSize { get; set; } = 36f;
-        public bool enableAutoSizing { get; set; }
-        public float fontSizeMin { get; set; }
-        public float fontSizeMax { get; set; }
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public HorizontalAlignmentOptions horizontalAlignment { get; set; }
         public VerticalAlignmentOptions verticalAlignment { get; set; }
         public bool enableWordWrapping { get; set; } = true;
-        public TextOverflowModes overflowMode { get; set; }
         public float lineSpacing { get; set; }
-        public float characterSpacing { get; set; }
-        public bool richText { get; set; } = true;
         public Vector4 margin { get; set; }
-        public float preferredWidth { get { return value.Length * fontSize * 0.5f; } }
-        public float preferredHeight { get { return fontSize; } }
         public void SetText(string sourceText) { text = sourceText; }
-        public void ForceMeshUpdate() { }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
