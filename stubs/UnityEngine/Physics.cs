@@ -1,4 +1,4 @@
-// Stand-in for Unity's colliders, ray casts and input. Colliders are boxes (or circles) around their
+// Stand-in for Unity's colliders, ray casts and input. Colliders are boxes around their
 // transforms; a ray from the camera hits the ones under the pointer. Input reports what the driver
 // (the console start or a test) does: it points at a place, presses, releases, presses keys and types.
 using System;
