@@ -108,9 +108,6 @@ namespace UnityEngine
         }
 
         public static T FindFirstObjectByType<T>() where T : Object { return FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).FirstOrDefault(); }
-        public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object { return FindObjectsByType<T>(inactive, FindObjectsSortMode.None).FirstOrDefault(); }
-        public static T FindAnyObjectByType<T>() where T : Object { return FindFirstObjectByType<T>(); }
-        public static T FindObjectOfType<T>() where T : Object { return FindFirstObjectByType<T>(); }
         public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None); }
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object { return FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None); }
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sort) where T : Object { return FindObjectsByType<T>(FindObjectsInactive.Exclude, sort); }
@@ -219,7 +216,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return (T)(object)GetComponent(typeof(T)); }
         public Component GetComponent(Type type) { return components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c)); }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() { return components.Where(c => !c.destroyed).OfType<T>().ToArray(); }
 
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
@@ -292,7 +288,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return owner.GetComponent<T>(); }
         public Component GetComponent(Type type) { return owner.GetComponent(type); }
-        public bool TryGetComponent<T>(out T component) { return owner.TryGetComponent(out component); }
         public T[] GetComponents<T>() { return owner.GetComponents<T>(); }
         public T GetComponentInChildren<T>() { return owner.GetComponentInChildren<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive) { return owner.GetComponentInChildren<T>(includeInactive); }

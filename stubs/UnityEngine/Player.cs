@@ -22,9 +22,6 @@ namespace UnityEngine
         /// <summary>Builds the named scene's objects; returns false for a scene the program does not have.</summary>
         public static Func<string, bool> SceneBuilder { get; set; }
 
-        /// <summary>Called at the start of each frame, before input is read, so a driver can feed the frame.</summary>
-        public static event Action BeforeFrame;
-
         internal static void Register(GameObject go) { objects.Add(go); }
         internal static IEnumerable<GameObject> LiveObjects() { return objects.Where(o => !o.destroyed).ToArray(); }
         internal static void Track(Behaviour b) { if (!behaviours.Contains(b)) behaviours.Add(b); }
@@ -46,8 +43,6 @@ namespace UnityEngine
                 return null;
             }
         }
-
-        internal static bool HasMessage(Type type, string message) { return FindMessage(type, message) != null; }
 
         private static MethodInfo FindMessage(Type type, string message)
         {
@@ -109,7 +104,6 @@ namespace UnityEngine
         {
             Clock += deltaSeconds;
             Time.Advance(deltaSeconds, Clock);
-            BeforeFrame?.Invoke();
             Input.BeginFrame();
             foreach (Behaviour b in Ordered())
             {
@@ -132,13 +126,6 @@ namespace UnityEngine
             }
             foreach (Behaviour b in Ordered()) if (b.started && b.isActiveAndEnabled) Send(b, "LateUpdate");
             EndFrame();
-        }
-
-        /// <summary>Runs frames for the given span of game time.</summary>
-        public static void Run(float seconds, float frame = 1f / 30f)
-        {
-            double until = Clock + seconds - 1e-6;
-            while (Clock < until) Step(frame);
         }
 
         private static IEnumerable<Behaviour> Ordered()
@@ -198,6 +185,7 @@ namespace UnityEngine
             SceneManager.ResetScenes();
             PlayerPrefs.DeleteAll();
             Input.ResetState();
+            EventSystems.EventSystem.ResetPointer();
             Clock = 0;
             Time.Advance(0, 0);
         }

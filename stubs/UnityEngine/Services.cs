@@ -14,17 +14,15 @@ namespace UnityEngine
 {
     public enum LogType { Error, Assert, Warning, Log, Exception }
 
-    /// <summary>Prints to the console; every line is also handed to Debug.Logged for the tests.</summary>
+    /// <summary>Prints to the console.</summary>
     public static class Debug
     {
-        /// <summary>When false, nothing is printed (the lines still reach Logged).</summary>
+        /// <summary>When false, nothing is printed (the tests keep the console quiet).</summary>
         public static bool Echo { get; set; } = true;
-        public static event Action<LogType, string> Logged;
 
         private static void Write(LogType type, object message)
         {
             string text = message?.ToString() ?? "Null";
-            Logged?.Invoke(type, text);
             if (!Echo) return;
             (type == LogType.Log ? Console.Out : Console.Error).WriteLine("[" + type + "] " + text);
         }
@@ -119,22 +117,6 @@ namespace UnityEngine
                 cache[key] = result;
             }
             return result;
-        }
-
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            var found = new List<T>();
-            foreach (string root in Roots)
-            {
-                string dir = Path.Combine(root, path);
-                if (!Directory.Exists(dir)) continue;
-                foreach (string f in Directory.GetFiles(dir).OrderBy(f => f, StringComparer.Ordinal))
-                {
-                    T item = Load<T>(Path.Combine(path, Path.GetFileNameWithoutExtension(f)).Replace('\\', '/'));
-                    if (item != null) found.Add(item);
-                }
-            }
-            return found.ToArray();
         }
 
         private static string Find(string path)
