@@ -1048,9 +1048,9 @@ public sealed class TripleFun : MonoBehaviour
             {
                 lastSettledRoundId = roundId;
                 pendingPayout = Math.Max(0d, payout);
-                // The win is not in the wallet until it is taken: SCORE stays at the balance and
-                // the take animates the separate WIN field into it.
-                displayedBalance = balance;
+                // The confirmed stake has already left the authoritative wallet. Remove
+                // it from the displayed SCORE and animate it into the separate WIN field.
+                displayedBalance = Math.Max(0d, balance - pendingPayout);
                 SetText("ScoreText", displayedBalance.ToString("0.00", CultureInfo.InvariantCulture));
                 SetText("WinScoreText", FormatWinnerAmount(pendingPayout));
                 previousBetAvailable = payout <= 0d && previousBets.Count > 0;
@@ -1086,7 +1086,7 @@ public sealed class TripleFun : MonoBehaviour
                 confirmed = true;
                 commandPending = false;
                 pendingPayout = payout;
-                displayedBalance = balance;
+                displayedBalance = Math.Max(0d, balance - pendingPayout);
                 SetText("ScoreText", displayedBalance.ToString("0.00", CultureInfo.InvariantCulture));
                 SetText("WinScoreText", FormatWinnerAmount(pendingPayout));
             }

@@ -269,6 +269,8 @@ namespace RalraVik.Tests
             Rounds.SetNextResult(347);
             Spin();
             Reveal("347");
+            // The wallet holds the win from the settlement; SCORE shows it without the win until TAKE.
+            Assert.Equal(1080, server.Balance("tf-win"));
             Assert.Equal("90.00", Text("WinScoreText"));
             Assert.Equal("990.00", Text("ScoreText"));
             TapUntil("TakeButton", () => Text("WinScoreText") == "0");
@@ -380,6 +382,7 @@ namespace RalraVik.Tests
 
             SceneManager.LoadScene(Scene);
             Until(() => Text("WinScoreText") == "90.00", "pending win not restored");
+            Assert.Equal(1080, server.Balance("tf-pending"));
             Assert.Equal("990.00", Text("ScoreText"));
             Tap("SingleBetChart_3");
             Assert.False(Shown("SingleChartBet_3"));

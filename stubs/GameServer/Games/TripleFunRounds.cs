@@ -13,11 +13,11 @@ namespace GameServer
     /// A round is betting, then spinning (the result, a number 0-999, is drawn as it starts), then
     /// result. The stakes are debited when placed; the stakes on the winning single (last digit),
     /// double (last two digits) and triple are paid times <see cref="SingleMultiplier"/>,
-    /// <see cref="DoubleMultiplier"/> and <see cref="TripleMultiplier"/>, held as the player's
-    /// pending win and credited by <c>take</c>.
+    /// <see cref="DoubleMultiplier"/> and <see cref="TripleMultiplier"/>, credited to the wallet when
+    /// the round settles and held as the player's pending win until <c>take</c> settles it.
     /// Messages: <c>game:state</c> {gameId, payload:{roundId, phase, serverTimeMs, phaseStartedAtMs,
     /// phaseDeadlineMs, bettingStartedAtMs, bettingDeadlineMs, result?, bet?, pendingWin?, history}},
-    /// <c>game:event</c> {gameId, event: place-bet:result | take:result, payload:{balance, ...}} and
+    /// <c>game:event</c> {gameId, event: place-bet:result | settle:result | take:result, payload:{balance, ...}} and
     /// <c>game:command:ack</c>. Commands: request-state, place-bet {bets:{single, double, triple}}, take.
     /// </summary>
     public sealed class TripleFunRounds : IGameRounds
@@ -214,8 +214,9 @@ namespace GameServer
             pendingWins.Remove(token);
             pendingBets.Remove(token);
             // The round's bet is settled by the take, so later snapshots of this round no longer carry it.
+            // The wallet already holds the win, credited when the round settled.
             if (current > 0) stakes.Remove(token);
-            double balance = connection.Credit((double)payout);
+            double balance = connection.Balance;
             connection.CommandAck(requestId, 200);
             connection.Emit("game:event", new JObject
             {
@@ -284,7 +285,11 @@ namespace GameServer
             phaseDeadline = now + (long)(seconds * 1000);
         }
 
-        /// <summary>Works out each player's payout on the drawn result.</summary>
+        /// <summary>
+        /// Works out each player's payout on the drawn result and credits it to the wallet; the
+        /// player's connections in the game are told the new balance before the result state, so
+        /// the state's settlement reads a balance that holds the win.
+        /// </summary>
         private void Settle()
         {
             int[] winning = { result % 10, result % 100, result };
@@ -296,7 +301,19 @@ namespace GameServer
                 {
                     if (player.Value[tier].TryGetValue(winning[tier], out decimal stake)) payout += stake * (decimal)multipliers[tier];
                 }
-                if (payout > 0) roundWins[player.Key] = payout;
+                if (payout <= 0) continue;
+                roundWins[player.Key] = payout;
+                // Credited through the wallet by token: the player may have left.
+                double balance = host.Wallet.Credit(player.Key, (double)payout);
+                foreach (var connection in host.Players(GameId).Where(c => c.Token == player.Key))
+                {
+                    connection.Emit("game:event", new JObject
+                    {
+                        ["gameId"] = GameId,
+                        ["event"] = "settle:result",
+                        ["payload"] = new JObject { ["roundId"] = RoundName(), ["balance"] = balance, ["payout"] = (double)payout }
+                    });
+                }
             }
         }
 
