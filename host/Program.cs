@@ -24,6 +24,8 @@ namespace RalraVik.Host
             var driver = new Driver { RealTime = true };
             SceneManager.Load(firstScene);
             Console.WriteLine("Scene " + SceneManager.GetActiveScene().name + ". " + Help);
+            // Every later load is told once, whoever makes it: a command, the game's own exit or the session.
+            SceneManager.sceneLoaded += (scene, mode) => Console.WriteLine("Scene " + scene.name);
 
             var lines = new BlockingCollection<string>();
             var reader = new Thread(() =>
@@ -57,7 +59,7 @@ namespace RalraVik.Host
                 switch (parts[0])
                 {
                     case "quit": return false;
-                    case "scene": SceneManager.LoadScene(arg); driver.Wait(0.1f); Console.WriteLine("Scene " + SceneManager.GetActiveScene().name); break;
+                    case "scene": SceneManager.LoadScene(arg); driver.Wait(0.1f); break;
                     case "tap": driver.Tap(arg); break;
                     case "hold": driver.Hold(arg, Seconds(parts[2])); break;
                     case "point": driver.Point(arg); break;

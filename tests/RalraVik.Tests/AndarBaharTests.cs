@@ -125,6 +125,7 @@ namespace RalraVik.Tests
             rounds.EndPhase(14);
             Assert.True(driver.WaitUntil(() => Driver.TextOf("TimerText") == "0:13" || Driver.TextOf("TimerText") == "0:14", 5f));
             Assert.InRange(ring.vertexCount, 80, 100);
+            Assert.Contains(Driver.Find("TimerTickAudio").GetComponent<AudioSource>().Played, clip => clip.name == "AB_Timer");
             Assert.True(fullRing > 100);
             Assert.Equal("Bet Time Over.", Driver.TextOf("GameMsg"));
             driver.Tap("BetButton_0");

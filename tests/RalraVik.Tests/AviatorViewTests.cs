@@ -27,6 +27,15 @@ namespace RalraVik.Tests
         }
 
         [Fact]
+        public void TitleAnimatesFromItsSheet()
+        {
+            Image title = Driver.Find("Aviator Title").GetComponent<Image>();
+            Assert.Equal("AviatorTitle_0", title.sprite.name);
+            driver.Wait(0.5f);
+            Assert.NotEqual("AviatorTitle_0", title.sprite.name);
+        }
+
+        [Fact]
         public void CountdownShowsItsSecondsAndEnds()
         {
             var timer = Driver.Find("Countdown").GetComponent<AviatorTimerController>();

@@ -67,6 +67,7 @@ namespace RalraVik.Tests
             Driver driver = Enter("amy", 500);
             Assert.Equal("500", Driver.TextOf("ScoreText"));
             Assert.Equal(Ready, Message);
+            Assert.NotNull(GameObject.Find("RecoveredCardNumbers"));
             Assert.False(Driver.Find("FinalSlots").activeSelf);
 
             PlayRound(driver, new[] { 4, 70, 33, 90, 61 }, 1, "BetButton1", "BetButton1", "BetButton6", "BetButton6", "BetButton6");
