@@ -71,6 +71,12 @@ namespace GameServer
             Send("42[" + JsonConvert.ToString(eventName) + "," + (data ?? new JObject()).ToString(Formatting.None) + "]");
         }
 
+        /// <summary>Sends <c>game:event</c> {gameId, event, payload}: a command's result or a round's news.</summary>
+        public void GameEvent(string gameId, string name, JObject payload)
+        {
+            Emit("game:event", new JObject { ["gameId"] = gameId, ["event"] = name, ["payload"] = payload });
+        }
+
         /// <summary>
         /// Answers a <c>game:command</c>: <c>game:command:ack</c> with status, gameId, requestId,
         /// and data and message when given.

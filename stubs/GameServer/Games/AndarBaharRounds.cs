@@ -152,7 +152,7 @@ namespace GameServer
             }
             tickets[connection.Token] = stakes;
             connection.CommandAck(requestId, 200);
-            Event(connection, "place-bet:result", new JObject { ["balance"] = balance, ["total"] = total, ["roundId"] = RoundName() });
+            connection.GameEvent(GameId, "place-bet:result", new JObject { ["balance"] = balance, ["total"] = total, ["roundId"] = RoundName() });
         }
 
         private void Take(GameConnection connection, string requestId)
@@ -166,18 +166,13 @@ namespace GameServer
             pendingWinRounds.Remove(connection.Token);
             var balance = connection.Credit(payout);
             connection.CommandAck(requestId, 200);
-            Event(connection, "take:result", new JObject { ["balance"] = balance, ["payout"] = payout });
+            connection.GameEvent(GameId, "take:result", new JObject { ["balance"] = balance, ["payout"] = payout });
         }
 
         /// <summary>A failed command's ack; the client reads its code and message at the top level.</summary>
         private void Refuse(GameConnection connection, string requestId, int status, string code, string message)
         {
             connection.Emit("game:command:ack", new JObject { ["status"] = status, ["gameId"] = GameId, ["requestId"] = requestId, ["code"] = code, ["message"] = message });
-        }
-
-        private void Event(GameConnection connection, string name, JObject payload)
-        {
-            connection.Emit("game:event", new JObject { ["gameId"] = GameId, ["event"] = name, ["payload"] = payload });
         }
 
         private void Tick()

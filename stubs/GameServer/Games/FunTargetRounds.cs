@@ -196,7 +196,7 @@ namespace GameServer
                 bets[token] = values;
                 var data = new JObject { ["balance"] = balance, ["roundId"] = roundId, ["values"] = new JArray(values) };
                 connection.CommandAck(requestId, 200, data);
-                connection.Emit("game:event", new JObject { ["gameId"] = GameId, ["event"] = "place-bet", ["payload"] = data });
+                connection.GameEvent(GameId, "place-bet", data);
             }
         }
 
@@ -213,7 +213,7 @@ namespace GameServer
                 var balance = connection.Credit(win.Payout);
                 var data = new JObject { ["balance"] = balance, ["payout"] = win.Payout, ["settlementId"] = win.SettlementId };
                 connection.CommandAck(requestId, 200, data);
-                connection.Emit("game:event", new JObject { ["gameId"] = GameId, ["event"] = "take", ["payload"] = data });
+                connection.GameEvent(GameId, "take", data);
             }
         }
 

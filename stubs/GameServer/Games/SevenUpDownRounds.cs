@@ -127,7 +127,7 @@ namespace GameServer
                 }
             };
             connection.CommandAck(requestId, 200);
-            SendEvent(connection, "bet-confirmed", new JObject { ["balance"] = balance, ["choice"] = choice });
+            connection.GameEvent(GameId, "bet-confirmed", new JObject { ["balance"] = balance, ["choice"] = choice });
             SendState(connection);
         }
 
@@ -150,7 +150,7 @@ namespace GameServer
             if (!won) play.Data["status"] = "lost";
             ((JArray)play.Data["gambleHistory"]).Add(new JObject { ["cardPosition"] = index + 1, ["choice"] = choice, ["outcome"] = won ? "win" : "lose" });
             connection.CommandAck(requestId, 200);
-            SendEvent(connection, "gamble-result", new JObject
+            connection.GameEvent(GameId, "gamble-result", new JObject
             {
                 ["card"] = card.DeepClone(), ["historyIndex"] = index, ["outcome"] = won ? "win" : "lose", ["pendingAmount"] = pending
             });
@@ -166,7 +166,7 @@ namespace GameServer
             play.Data["status"] = "taken";
             play.Data["pendingAmount"] = 0;
             connection.CommandAck(requestId, 200);
-            SendEvent(connection, "win-taken", new JObject { ["payout"] = payout, ["balance"] = balance });
+            connection.GameEvent(GameId, "win-taken", new JObject { ["payout"] = payout, ["balance"] = balance });
             SendState(connection);
         }
 
@@ -184,7 +184,7 @@ namespace GameServer
         private void Reject(GameConnection connection, string requestId, string message)
         {
             connection.CommandAck(requestId, 200);
-            SendEvent(connection, "command-rejected", new JObject { ["message"] = message });
+            connection.GameEvent(GameId, "command-rejected", new JObject { ["message"] = message });
         }
 
         private void OnTimer()
@@ -214,7 +214,7 @@ namespace GameServer
             hand = new JArray();
             result = null;
             SetPhase("betting", BettingTime);
-            foreach (GameConnection player in host.Players(GameId)) SendEvent(player, "round-started", State(player.Token));
+            foreach (GameConnection player in host.Players(GameId)) player.GameEvent(GameId, "round-started", State(player.Token));
         }
 
         /// <summary>Draws the round's card and settles every bet on it.</summary>
@@ -240,7 +240,7 @@ namespace GameServer
                 JObject state = State(player.Token);
                 state["cardPosition"] = 1;
                 state["revealedCard"] = card.DeepClone();
-                SendEvent(player, plays.ContainsKey(player.Token ?? string.Empty) ? "hand-result" : "card-revealed", state);
+                player.GameEvent(GameId, plays.ContainsKey(player.Token ?? string.Empty) ? "hand-result" : "card-revealed", state);
             }
         }
 
@@ -261,8 +261,8 @@ namespace GameServer
             SetPhase("intermission", IntermissionTime);
             foreach (GameConnection player in host.Players(GameId))
             {
-                if (player.Token != null && takes.TryGetValue(player.Token, out JObject take)) SendEvent(player, "win-taken", take);
-                SendEvent(player, "round-waiting", State(player.Token));
+                if (player.Token != null && takes.TryGetValue(player.Token, out JObject take)) player.GameEvent(GameId, "win-taken", take);
+                player.GameEvent(GameId, "round-waiting", State(player.Token));
             }
         }
 
@@ -317,10 +317,6 @@ namespace GameServer
             connection.Emit("game:state", new JObject { ["gameId"] = GameId, ["payload"] = State(connection.Token) });
         }
 
-        private void SendEvent(GameConnection connection, string type, JObject payload)
-        {
-            connection.Emit("game:event", new JObject { ["gameId"] = GameId, ["event"] = type, ["payload"] = payload });
-        }
 
         private static long Now()
         {

@@ -191,12 +191,7 @@ namespace GameServer
                 }
             }
             connection.CommandAck(requestId, 200);
-            connection.Emit("game:event", new JObject
-            {
-                ["gameId"] = GameId,
-                ["event"] = "place-bet:result",
-                ["payload"] = new JObject { ["roundId"] = RoundName(), ["balance"] = balance, ["total"] = (double)total, ["bets"] = BetLists(mine) }
-            });
+            connection.GameEvent(GameId, "place-bet:result", new JObject { ["roundId"] = RoundName(), ["balance"] = balance, ["total"] = (double)total, ["bets"] = BetLists(mine) });
         }
 
         private void Take(GameConnection connection, string requestId)
@@ -214,16 +209,11 @@ namespace GameServer
             pendingWins.Remove(token);
             pendingBets.Remove(token);
             // The round's bet is settled by the take, so later snapshots of this round no longer carry it.
-            // The wallet already holds the win, credited when the round settled.
             if (current > 0) stakes.Remove(token);
+            // The wallet already holds the win, credited when the round settled.
             double balance = connection.Balance;
             connection.CommandAck(requestId, 200);
-            connection.Emit("game:event", new JObject
-            {
-                ["gameId"] = GameId,
-                ["event"] = "take:result",
-                ["payload"] = new JObject { ["roundId"] = RoundName(), ["balance"] = balance, ["payout"] = (double)payout }
-            });
+            connection.GameEvent(GameId, "take:result", new JObject { ["roundId"] = RoundName(), ["balance"] = balance, ["payout"] = (double)payout });
         }
 
         private void Tick()
@@ -294,6 +284,7 @@ namespace GameServer
         {
             int[] winning = { result % 10, result % 100, result };
             double[] multipliers = { SingleMultiplier, DoubleMultiplier, TripleMultiplier };
+            var players = host.Players(GameId);
             foreach (var player in stakes)
             {
                 decimal payout = 0;
@@ -305,14 +296,9 @@ namespace GameServer
                 roundWins[player.Key] = payout;
                 // Credited through the wallet by token: the player may have left.
                 double balance = host.Wallet.Credit(player.Key, (double)payout);
-                foreach (var connection in host.Players(GameId).Where(c => c.Token == player.Key))
+                foreach (var connection in players.Where(c => c.Token == player.Key))
                 {
-                    connection.Emit("game:event", new JObject
-                    {
-                        ["gameId"] = GameId,
-                        ["event"] = "settle:result",
-                        ["payload"] = new JObject { ["roundId"] = RoundName(), ["balance"] = balance, ["payout"] = (double)payout }
-                    });
+                    connection.GameEvent(GameId, "settle:result", new JObject { ["roundId"] = RoundName(), ["balance"] = balance, ["payout"] = (double)payout });
                 }
             }
         }
