@@ -28,7 +28,7 @@ public sealed class AccountIdInputGuard : MonoBehaviour
 
     private char ValidateCharacter(string currentText, int characterIndex, char addedChar)
     {
-        if (!char.IsDigit(addedChar))
+        if (addedChar < '0' || addedChar > '9')
         {
             // Returning '\0' makes InputField drop the typed character.
             return '\0';
@@ -50,7 +50,7 @@ public sealed class AccountIdInputGuard : MonoBehaviour
         {
             for (int i = 0; i < raw.Length; i++)
             {
-                if (char.IsDigit(raw[i]))
+                if (raw[i] >= '0' && raw[i] <= '9')
                 {
                     digits.Append(raw[i]);
                 }

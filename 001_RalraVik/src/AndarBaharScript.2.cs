@@ -215,6 +215,11 @@ public sealed class AndarBaharScript : MonoBehaviour
             if (sprite != null) Destroy(sprite);
         }
         historyCardSprites.Clear();
+        foreach (Sprite sprite in cardSprites.Values)
+        {
+            if (sprite != null) Destroy(sprite);
+        }
+        cardSprites.Clear();
         foreach (SpriteRenderer renderer in chipGlows.Values)
         {
             // Only glow sprites this class created carry the AB_ChipGlow prefix. Other sprites are
@@ -929,7 +934,7 @@ public sealed class AndarBaharScript : MonoBehaviour
 
     private void CancelSpecific()
     {
-        if (betConfirmed || lastBetIndex < 0)
+        if (betConfirmed || commandPending || lastBetIndex < 0)
         {
             return;
         }

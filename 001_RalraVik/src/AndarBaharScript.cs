@@ -34,14 +34,21 @@ public sealed class AndarBaharPointerTarget : MonoBehaviour,
 
     public void OnPointerDown(PointerEventData eventData)
     {
-        // Makes the next OnMouseDown skip, so one press isn't reported twice. Only OnMouseDown
-        // clears it.
+        // A press OnMouseDown already reported (mouse callbacks can run first) is not reported
+        // again. Otherwise the flag makes OnMouseDown skip this press; OnPointerUp clears it.
+        if (mouseHeld)
+            return;
         pointerHandled = true;
         controller?.PointerDown(gameObject);
     }
 
     public void OnPointerUp(PointerEventData eventData)
     {
+        // Only reports a release for a press this pointer path forwarded.
+        if (!pointerHandled)
+            return;
+
+        pointerHandled = false;
         controller?.PointerUp(gameObject);
     }
 
@@ -58,10 +65,7 @@ public sealed class AndarBaharPointerTarget : MonoBehaviour,
     void OnMouseDown()
     {
         if (pointerHandled)
-        {
-            pointerHandled = false;
             return;
-        }
 
         mouseHeld = true;
         controller?.PointerDown(gameObject);

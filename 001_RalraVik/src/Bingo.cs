@@ -835,11 +835,15 @@ public class Bingo : MonoBehaviour
             }
 
             var responseRoot = JObject.Parse(request.downloadHandler.text);
-            // Without a balance in the response, the state stays Settling and only a wallet
-            // refresh is requested.
+            // Without a balance in the response the win is still taken: the round ends and a
+            // wallet refresh brings the balance.
             if (responseRoot["data"]?["point"] == null && responseRoot["point"] == null)
             {
                 BalanceService.Instance?.Refresh("bingo-take-missing-balance");
+                roundInProgress = false;
+                cachedWinAmount = 0;
+                state = BingoState.ReadyForBets;
+                RefreshBetMarkerUI();
                 SetMessage("Balance response did not include a balance.");
                 yield break;
             }

@@ -512,7 +512,7 @@ public class UIVisibilityPingPong : MonoBehaviour
     /// <summary>
     /// Adds a CanvasGroup when none exists, so alpha fades the whole subtree.
     /// </summary>
-    void Awake() { group = GetComponent<CanvasGroup>() ?? gameObject.AddComponent<CanvasGroup>(); }
+    void Awake() { group = GetComponent<CanvasGroup>(); if (group == null) group = gameObject.AddComponent<CanvasGroup>(); }
     void Update() { if (group == null) return; group.alpha = Mathf.Lerp(minimumAlpha, maximumAlpha, (Mathf.Sin(Time.unscaledTime * speed) + 1) * .5f); }
 }
 

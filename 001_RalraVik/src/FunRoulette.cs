@@ -2130,7 +2130,7 @@ public sealed class FunRoulette : MonoBehaviour
     /// </summary>
     private void CancelSpecific()
     {
-        if (confirmed || lastBetIndex < 0)
+        if (confirmed || commandPending || lastBetIndex < 0)
         {
             return;
         }
@@ -3421,13 +3421,17 @@ public sealed class FunRoulette : MonoBehaviour
 
     /// <summary>
     /// The wheel turns +1440° (four turns). The ball ends 2160° (six turns) below the normalized
-    /// landing angle, so the two spin opposite ways and the ball lands on the pocket.
+    /// landing angle, so the two spin opposite ways and the ball lands on the pocket. A winner that
+    /// arrives mid-spin keeps the start angles, so only the landing moves.
     /// </summary>
     private void BeginSpin()
     {
+        if (!spinActive)
+        {
+            wheelStartAngle = wheel != null ? NormalizeAngle(wheel.localEulerAngles.z) : 0f;
+            ballStartAngle = ballOrbit != null ? NormalizeAngle(ballOrbit.localEulerAngles.z) : 0f;
+        }
         spinActive = true;
-        wheelStartAngle = wheel != null ? NormalizeAngle(wheel.localEulerAngles.z) : 0f;
-        ballStartAngle = ballOrbit != null ? NormalizeAngle(ballOrbit.localEulerAngles.z) : 0f;
         // An unknown winner, for example -1 before the result arrives, gives a pocket offset of 0.
         float pocketAngle = Array.IndexOf(WheelOrder, winningNumber) < 0
             ? 0f : PhysicalPocketAngle(winningNumber);

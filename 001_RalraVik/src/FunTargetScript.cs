@@ -232,9 +232,9 @@ public class FunTargetScript : RecoveredCasinoSceneController
     {
         if (heldBetIndex < 0)
             return;
-        // Checks BettingOpen rather than BettingWindowOpen, so a hold that started before the 10 s
-        // lock keeps adding bets past it.
-        if (!BettingOpen || BetConfirmed)
+        // Checks BettingWindowOpen, so a hold ends at the 10 s lock or while a win waits for Take,
+        // as a manual bet would.
+        if (!BettingWindowOpen || BetConfirmed)
         {
             StopHeldBet();
             return;
@@ -975,7 +975,7 @@ public class FunTargetScript : RecoveredCasinoSceneController
     private static double ReadPacketDouble(JToken token, string key, double fallback)
     {
         JToken value = FindPacketToken(token, key);
-        return value != null && double.TryParse(value.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out double result)
+        return value != null && double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out double result)
             ? result
             : fallback;
     }
@@ -1851,6 +1851,8 @@ public class FunTargetScript : RecoveredCasinoSceneController
         if (takeGlowSprite != null)
             Destroy(takeGlowSprite);
         StopWinnerBlink();
+        if (pointerLossSprite != null)
+            Destroy(pointerLossSprite);
         StopWheelSpin();
         base.OnDestroy();
     }

@@ -39,6 +39,8 @@ public abstract class RecoveredCasinoSceneController : MonoBehaviour
     private bool profileListenerBound;
     private float nextBalanceRefreshAt;
     private Coroutine roundResultFallbackRoutine;
+    // A stopped coroutine skips its using block, so whoever stops the poll disposes its request.
+    private UnityWebRequest roundResultRequest;
     protected abstract string GameId { get; }
 
     protected readonly Dictionary<int, double> Bets = new Dictionary<int, double>();
@@ -160,6 +162,7 @@ public abstract class RecoveredCasinoSceneController : MonoBehaviour
         if (takeTransferRoutine != null) StopCoroutine(takeTransferRoutine);
         if (balanceRefreshRoutine != null) StopCoroutine(balanceRefreshRoutine);
         if (roundResultFallbackRoutine != null) StopCoroutine(roundResultFallbackRoutine);
+        roundResultRequest?.Dispose();
         if (runtimeChipGlow != null) Destroy(runtimeChipGlow);
         if (session != null)
         {
@@ -464,7 +467,7 @@ public abstract class RecoveredCasinoSceneController : MonoBehaviour
     private void TryRegisterScopedSession()
     {
         if (session == null) session = RalraVikSocketSession.Instance;
-        if (session == null || !session.IsAuthenticated || !Socket.IsConnected) return;
+        if (session == null || !session.IsAuthenticated || Socket == null || !Socket.IsConnected) return;
         if (string.Equals(session.CurrentGameId, GameId, StringComparison.Ordinal)
             && session.IsGameRegistered)
         {
@@ -650,6 +653,7 @@ public abstract class RecoveredCasinoSceneController : MonoBehaviour
             {
                 StopCoroutine(roundResultFallbackRoutine);
                 roundResultFallbackRoutine = null;
+                roundResultRequest?.Dispose();
             }
             roundVisualsRunning = false;
             roundVisualsStartedThisRound = false;
@@ -866,7 +870,7 @@ public abstract class RecoveredCasinoSceneController : MonoBehaviour
             {
                 var url = RalraVikGlobals.ApiBaseUrl + "/user/game-results/"
                     + UnityWebRequest.EscapeURL(GameId) + "/rounds/" + requestedRoundId;
-                using (var request = UnityWebRequest.Get(url))
+                using (var request = roundResultRequest = UnityWebRequest.Get(url))
                 {
                     request.SetRequestHeader("Authorization", "Bearer " + token);
                     request.timeout = 5;
@@ -1285,7 +1289,7 @@ public abstract class RecoveredCasinoSceneController : MonoBehaviour
         {
             var token = FindToken(json, key);
             int value;
-            if (token != null && int.TryParse(token.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out value)) return value;
+            if (token != null && int.TryParse(Convert.ToString(token, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out value)) return value;
         }
         // -1 stands for missing or unparseable. Callers read it as no round id or no timer.
         return -1;
@@ -1308,7 +1312,7 @@ public abstract class RecoveredCasinoSceneController : MonoBehaviour
         foreach (var key in keys)
         {
             var token = FindToken(json, key);
-            if (token != null && double.TryParse(token.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out result)) return true;
+            if (token != null && double.TryParse(Convert.ToString(token, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out result)) return true;
         }
         result = 0; return false;
     }

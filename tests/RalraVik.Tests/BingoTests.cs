@@ -157,6 +157,20 @@ namespace RalraVik.Tests
         }
 
         [Fact]
+        public void TakeWhoseReplyLacksTheBalanceStillEndsTheRound()
+        {
+            Driver driver = Enter("fay", 1000);
+            PlayRound(driver, new[] { 5, 6, 7, 80, 81 }, 2, "BetButton1", "BetButton1", "BetButton1", "BetButton6", "BetButton6");
+            rounds.OmitNextTakeBalance();
+
+            driver.Tap("TakeButton");
+            Assert.True(driver.WaitUntil(() => Message == "Balance response did not include a balance.", 10f), Message);
+            Assert.True(driver.WaitUntil(() => Driver.TextOf("ScoreText") == "1021", 10f), Driver.TextOf("ScoreText"));
+            driver.Tap("BetButton2");
+            Assert.Equal("Added bet to slot 2.", Message);
+        }
+
+        [Fact]
         public void StartAgainRepeatsTheSameStakes()
         {
             Driver driver = Enter("fay", 1000);

@@ -89,6 +89,22 @@ namespace RalraVik.Tests
         }
 
         [Fact]
+        public void AWinnerThatComesMidSpinKeepsTheWheelOnItsTurn()
+        {
+            Driver driver = Join("mid");
+            float start = Driver.Find("WheelAntiClock").transform.localEulerAngles.z;
+            rounds.HoldResult();
+            Spin(driver);
+            driver.Wait(1f);
+            rounds.RevealResult();
+            Assert.True(driver.WaitUntil(() => rounds.Phase == "result", 5f));
+            driver.Wait(0.5f);
+
+            // Four whole turns bring the wheel back to where the spin began.
+            Assert.InRange(Mathf.DeltaAngle(start, Driver.Find("WheelAntiClock").transform.localEulerAngles.z), -1f, 1f);
+        }
+
+        [Fact]
         public void JoinShowsTheRoundTheBalanceAndTheTimer()
         {
             Driver driver = Play.Start(Scene, server, "ann");

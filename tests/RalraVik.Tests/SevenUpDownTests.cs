@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using GameServer;
 using RalraVik.Games.SevenUpDownCards;
 using RalraVik.Host;
@@ -143,6 +144,24 @@ namespace RalraVik.Tests
             Assert.Equal("0", Driver.TextOf("winner-txt"));
             Assert.Equal(1050, server.Balance("tina"));
             Assert.Equal(1050, RalraVikGlobals.Balance);
+        }
+
+        [Fact]
+        public void TheAcceptedBetsBalanceReadsTheSameInACommaCulture()
+        {
+            CultureInfo saved = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Driver driver = Join("komma", 1000.5);
+                Bet(driver, "bet_50", "up-wager-zoomed-btn", "Your Bet on '7Up' has been accepted.");
+                Assert.Equal("950.50", Driver.TextOf("score-txt"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = saved;
+                CultureInfo.DefaultThreadCurrentCulture = null;
+            }
         }
 
         [Fact]

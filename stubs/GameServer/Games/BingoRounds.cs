@@ -42,6 +42,7 @@ namespace GameServer
         private int nextMultiplier;
         private int? nextDoubleUpNumber;
         private int failNextBetReply;
+        private bool omitNextTakeBalance;
 
         public string GameId => "2";
 
@@ -83,6 +84,12 @@ namespace GameServer
         public void FailNextBetReply(int status)
         {
             lock (gate) failNextBetReply = status;
+        }
+
+        /// <summary>For tests: the next take is made as usual but its reply leaves out the balance.</summary>
+        public void OmitNextTakeBalance()
+        {
+            lock (gate) omitNextTakeBalance = true;
         }
 
         private async Task Serve(HttpContext context, Func<string, JObject, (int, JObject)> handle)
@@ -236,8 +243,13 @@ namespace GameServer
             var balance = host.Wallet.Credit(token, taken);
             account.PendingWin = 0;
             account.LastRound["status"] = "settled";
-            var reply = WithPoint(new JObject { ["message"] = "Amount taken", ["data"] = new JObject { ["win_amount"] = taken } }, balance);
-            return (200, reply);
+            var reply = new JObject { ["message"] = "Amount taken", ["data"] = new JObject { ["win_amount"] = taken } };
+            if (omitNextTakeBalance)
+            {
+                omitNextTakeBalance = false;
+                return (200, reply);
+            }
+            return (200, WithPoint(reply, balance));
         }
 
         /// <summary>The bet slot (0..5) that holds the number.</summary>

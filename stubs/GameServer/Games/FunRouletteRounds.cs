@@ -53,6 +53,7 @@ namespace GameServer
         private long phaseDeadline;
         private int? winningNumber;
         private int? nextResult;
+        private bool resultHeld;
 
         public string GameId => "7";
 
@@ -74,6 +75,22 @@ namespace GameServer
         {
             if (number < 0 || number > DoubleZero) throw new ArgumentOutOfRangeException(nameof(number));
             lock (gate) nextResult = number;
+        }
+
+        /// <summary>Test hook: snapshots leave the winner out until <see cref="RevealResult"/>, as a server that tells it mid-spin.</summary>
+        public void HoldResult()
+        {
+            lock (gate) resultHeld = true;
+        }
+
+        /// <summary>Test hook: the held winner goes out to the players now.</summary>
+        public void RevealResult()
+        {
+            lock (gate)
+            {
+                resultHeld = false;
+                BroadcastState();
+            }
         }
 
         /// <summary>Test hook: ends the current phase now, so the next one starts.</summary>
@@ -327,7 +344,7 @@ namespace GameServer
                 state["phase"] = phase;
                 state["phaseStartedAtMs"] = phaseStartedAt;
                 state["phaseDeadlineMs"] = phaseDeadline;
-                state["winningNumber"] = winningNumber.HasValue ? new JValue(winningNumber.Value) : JValue.CreateNull();
+                state["winningNumber"] = winningNumber.HasValue && !resultHeld ? new JValue(winningNumber.Value) : JValue.CreateNull();
                 if (token != null && stakes.TryGetValue(token, out var bets))
                 {
                     state["bet"] = new JObject

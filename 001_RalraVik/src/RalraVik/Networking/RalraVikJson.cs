@@ -12,9 +12,10 @@ namespace RalraVik.Networking
                 return "{}";
 
             // An output of "{}" is treated as a sign that the serializer saw no members, which
-            // triggers the reflection pass below.
+            // triggers the reflection pass below. An empty dictionary or other collection is
+            // rightly "{}" and is kept.
             var serialized = JsonConvert.SerializeObject(value);
-            if (!string.Equals(serialized, "{}", StringComparison.Ordinal))
+            if (!string.Equals(serialized, "{}", StringComparison.Ordinal) || value is System.Collections.IEnumerable)
                 return serialized;
 
             var type = value.GetType();

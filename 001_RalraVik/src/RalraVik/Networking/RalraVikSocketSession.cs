@@ -415,6 +415,7 @@ namespace RalraVik.Networking
             loginReplacementInFlight = false;
             IsAuthenticated = false;
             IsGameRegistered = false;
+            UnsubscribeGame(CurrentGameId);
             CurrentGameId = string.Empty;
             SessionId = string.Empty;
             // The stored token and balance are removed, so login cannot reuse them.
@@ -520,7 +521,8 @@ namespace RalraVik.Networking
                 return;
             }
 
-            // Any other failure drops the game, so the retry in Update stops.
+            // Any other failure drops the game and its subscriptions, so the retry in Update stops.
+            UnsubscribeGame(CurrentGameId);
             CurrentGameId = string.Empty;
             registeredScene = string.Empty;
             SessionError?.Invoke(message);

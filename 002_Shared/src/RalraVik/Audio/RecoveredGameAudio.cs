@@ -89,6 +89,7 @@ namespace RalraVik.Audio
         private RecoveredGameAudioProfile profile;
         private SocketIOComponent socket;
         private Coroutine socketBinding;
+        private Coroutine controlHooking;
         private bool socketEventsBound;
         private readonly List<Button> hookedButtons = new List<Button>();
         private readonly List<Toggle> hookedToggles = new List<Toggle>();
@@ -242,7 +243,7 @@ namespace RalraVik.Audio
             }
 
             if (profile.autoHookButtons)
-                StartCoroutine(HookControlsAfterSceneSettles());
+                controlHooking = StartCoroutine(HookControlsAfterSceneSettles());
 
             // A scene containing a behaviour whose direct base type is named
             // RecoveredCasinoSceneController handles its own socket audio, so round events are not
@@ -313,6 +314,8 @@ namespace RalraVik.Audio
 
         private void UnhookControls()
         {
+            // A hook still waiting from an earlier configuration would add the listeners twice.
+            if (controlHooking != null) StopCoroutine(controlHooking);
             for (int i = 0; i < hookedButtons.Count; i++)
             {
                 if (hookedButtons[i] != null) hookedButtons[i].onClick.RemoveListener(PlayButtonCue);

@@ -95,8 +95,9 @@ namespace RalraVik.Games.Runtime
 
             int value;
             // NumberStyles.Any accepts thousands separators and currency symbols, and "1.0" is
-            // rejected for int. Culture is fixed so that decimal points parse the same everywhere.
-            return int.TryParse(token.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out value)
+            // rejected for int. Culture is fixed for the text and the parse, so decimal points read
+            // the same everywhere.
+            return int.TryParse(Convert.ToString(token, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out value)
                 ? value
                 : fallback;
         }
@@ -109,7 +110,7 @@ namespace RalraVik.Games.Runtime
             }
 
             double value;
-            return double.TryParse(token.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out value)
+            return double.TryParse(Convert.ToString(token, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out value)
                 ? value
                 : fallback;
         }
