@@ -1284,8 +1284,8 @@ public sealed class FunRoulette : MonoBehaviour
         }
 
         // Sliding off the original slot cancels the repeat instead of betting on the new slot.
-        int currentHoveredIndex = ResolveBetIndex(FindPointerTarget(pointerPosition));
-        if (currentHoveredIndex != heldBetIndex)
+        int pointerBetIndex = ResolveBetIndex(FindPointerTarget(pointerPosition));
+        if (pointerBetIndex != heldBetIndex)
         {
             heldBetIndex = -1;
             return;
@@ -1532,10 +1532,10 @@ public sealed class FunRoulette : MonoBehaviour
             }
         }
 
-        int column0 = NearestIndex(columnCoordinates, pointer.x);
-        int row0 = NearestIndex(rowCoordinates, pointer.y);
-        float deltaX = pointer.x - columnCoordinates[column0];
-        float deltaY = pointer.y - rowCoordinates[row0];
+        int nearestColumn = NearestIndex(columnCoordinates, pointer.x);
+        int nearestRow = NearestIndex(rowCoordinates, pointer.y);
+        float deltaX = pointer.x - columnCoordinates[nearestColumn];
+        float deltaY = pointer.y - rowCoordinates[nearestRow];
         // More than half a cell away from the nearest cell center counts as off the board.
         if (Mathf.Abs(deltaX) > columnSpan * 0.5f || Mathf.Abs(deltaY) > rowSpan * 0.5f)
         {
@@ -1546,8 +1546,8 @@ public sealed class FunRoulette : MonoBehaviour
         // neighbour. Both axes at once select a corner. Neighbours off the board are not selected.
         bool pickVertical = Mathf.Abs(deltaX) >= columnSpan * 0.35f;
         bool pickHorizontal = Mathf.Abs(deltaY) >= rowSpan * 0.35f;
-        int neighbourColumn = column0 + (deltaX < 0f ? -1 : 1);
-        int neighbourRow = row0 + (deltaY < 0f ? -1 : 1);
+        int neighbourColumn = nearestColumn + (deltaX < 0f ? -1 : 1);
+        int neighbourRow = nearestRow + (deltaY < 0f ? -1 : 1);
         if (neighbourColumn < 0 || neighbourColumn >= 12)
         {
             pickVertical = false;
@@ -1557,15 +1557,15 @@ public sealed class FunRoulette : MonoBehaviour
             pickHorizontal = false;
         }
 
-        int singleNumber = column0 * 3 + row0 + 1;
+        int singleNumber = nearestColumn * 3 + nearestRow + 1;
         string target;
         if (pickVertical && pickHorizontal)
         {
             int[] cornerNumbers =
             {
                 singleNumber,
-                neighbourColumn * 3 + row0 + 1,
-                column0 * 3 + neighbourRow + 1,
+                neighbourColumn * 3 + nearestRow + 1,
+                nearestColumn * 3 + neighbourRow + 1,
                 neighbourColumn * 3 + neighbourRow + 1
             };
             Array.Sort(cornerNumbers);
@@ -1574,8 +1574,8 @@ public sealed class FunRoulette : MonoBehaviour
         else if (pickVertical || pickHorizontal)
         {
             int otherNumber = pickVertical
-                ? neighbourColumn * 3 + row0 + 1
-                : column0 * 3 + neighbourRow + 1;
+                ? neighbourColumn * 3 + nearestRow + 1
+                : nearestColumn * 3 + neighbourRow + 1;
             int first = Math.Min(singleNumber, otherNumber);
             int second = Math.Max(singleNumber, otherNumber);
             target = $"split:{first}-{second}";
@@ -1621,15 +1621,15 @@ public sealed class FunRoulette : MonoBehaviour
             ProjectedRendererSize(doubleZeroRenderer, camera);
 
         float maximumXError = Mathf.Max(zeroSize.x, doubleZeroSize.x) * 0.56f;
-        float maximumYError = Mathf.Max(
+        float maximumY = Mathf.Max(
             zeroCenter.y + zeroSize.y * 0.56f,
             doubleZeroCenter.y + doubleZeroSize.y * 0.56f);
-        float minimumYError = Mathf.Min(
+        float minimumY = Mathf.Min(
             zeroCenter.y - zeroSize.y * 0.56f,
             doubleZeroCenter.y - doubleZeroSize.y * 0.56f);
         float centerX = (zeroCenter.x + doubleZeroCenter.x) * 0.5f;
         if (Mathf.Abs(pointer.x - centerX) > maximumXError ||
-            pointer.y < minimumYError || pointer.y > maximumYError)
+            pointer.y < minimumY || pointer.y > maximumY)
         {
             return null;
         }
@@ -1637,11 +1637,11 @@ public sealed class FunRoulette : MonoBehaviour
         float middleY = (zeroCenter.y + doubleZeroCenter.y) * 0.5f;
         float separatorTolerance = Mathf.Max(8f,
             Mathf.Abs(zeroCenter.y - doubleZeroCenter.y) * 0.16f);
-        int target = Mathf.Abs(pointer.y - middleY) <= separatorTolerance
+        int wagerIndex = Mathf.Abs(pointer.y - middleY) <= separatorTolerance
             ? 0
             : Vector2.SqrMagnitude(pointer - zeroCenter) <
               Vector2.SqrMagnitude(pointer - doubleZeroCenter) ? 1 : 2;
-        return markers.TryGetValue(target, out GameObject marker) ? marker : null;
+        return markers.TryGetValue(wagerIndex, out GameObject marker) ? marker : null;
     }
 
     /// <summary>
@@ -1912,9 +1912,9 @@ public sealed class FunRoulette : MonoBehaviour
         {
             return Array.Empty<int>();
         }
-        string[] separator = target.Split(':');
-        string type = separator[0].Trim().ToLowerInvariant();
-        string value = separator.Length > 1 ? separator[1] : string.Empty;
+        string[] parts = target.Split(':');
+        string type = parts[0].Trim().ToLowerInvariant();
+        string value = parts.Length > 1 ? parts[1] : string.Empty;
         if (type == "straight" || type == "split" || type == "street" ||
             type == "corner" || type == "sixline" || type == "trio" ||
             type == "basket")
@@ -1931,21 +1931,21 @@ public sealed class FunRoulette : MonoBehaviour
             return numbers.ToArray();
         }
 
-        var geometric = new List<int>();
+        var coveredNumbers = new List<int>();
         if (type == "dozen" && int.TryParse(value, out int dozen))
         {
             // Example: dozen 2 gives 13..24. Values past 36 are cut off, so dozen 4 gives nothing.
             int first = (dozen - 1) * 12 + 1;
             for (int n = first; n < first + 12 && n <= 36; n++)
             {
-                geometric.Add(n);
+                coveredNumbers.Add(n);
             }
         }
         else if (type == "column" && int.TryParse(value, out int column))
         {
             for (int n = column; n <= 36; n += 3)
             {
-                geometric.Add(n);
+                coveredNumbers.Add(n);
             }
         }
         else
@@ -1961,11 +1961,11 @@ public sealed class FunRoulette : MonoBehaviour
                     : type == "black" && !IsRedNumber(n);
                 if (include)
                 {
-                    geometric.Add(n);
+                    coveredNumbers.Add(n);
                 }
             }
         }
-        return geometric.ToArray();
+        return coveredNumbers.ToArray();
     }
 
     private static bool IsRedNumber(int number)
@@ -2067,7 +2067,7 @@ public sealed class FunRoulette : MonoBehaviour
         // The reservation is for the whole round total after this click. Example: total 60 with 10
         // on this slot and a 5 chip gives 60 − 10 + 15 = 65.
         double proposedTotal = TotalBet -
-            (bets.TryGetValue(index, out double beforePlacement) ? beforePlacement : 0d) +
+            existing +
             markerTotal;
         if (!BalanceService.Instance.TryReserve(GameId, "round", proposedTotal, out string reason))
         {
@@ -2448,14 +2448,14 @@ public sealed class FunRoulette : MonoBehaviour
     {
         // The pulse runs between 0 and 1 with a period of 2π/8 ≈ 0.785 s. The glow sprite shows
         // while it is above 0.42.
-        float glowFrame =
+        float glowPulse =
             0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 8f);
         if (takeButtonGlowRenderer != null)
         {
             takeButtonGlowRenderer.enabled = awaitingTake;
             if (awaitingTake)
             {
-                takeButtonGlowRenderer.sprite = glowFrame > 0.42f &&
+                takeButtonGlowRenderer.sprite = glowPulse > 0.42f &&
                     takeGlowSprite != null ? takeGlowSprite : takeNormalSprite ?? takeGlowSprite;
             }
         }
@@ -2469,7 +2469,7 @@ public sealed class FunRoulette : MonoBehaviour
         SetText("BetOkBtnTxt", canUsePreviousBet ? "Prev Bet" : "Bet Ok");
         if (betOkButtonRenderer != null && betOkNormalSprite != null)
         {
-            betOkButtonRenderer.sprite = betOkEnabled && glowFrame > 0.42f &&
+            betOkButtonRenderer.sprite = betOkEnabled && glowPulse > 0.42f &&
                 betOkGlowSprite != null ? betOkGlowSprite : betOkNormalSprite;
         }
         // The separate glow object is kept off. The glow is shown by swapping sprites on the
@@ -2841,9 +2841,9 @@ public sealed class FunRoulette : MonoBehaviour
         }
         // Events without a request id, or arriving while nothing is pending, are accepted. Only a
         // mismatching id is dropped.
-        string requestState = root.Value<string>("requestId") ?? string.Empty;
-        if (!string.IsNullOrEmpty(requestState) && !string.IsNullOrEmpty(pendingRequestId) &&
-            requestState != pendingRequestId)
+        string eventRequestId = root.Value<string>("requestId") ?? string.Empty;
+        if (!string.IsNullOrEmpty(eventRequestId) && !string.IsNullOrEmpty(pendingRequestId) &&
+            eventRequestId != pendingRequestId)
         {
             return;
         }
@@ -3036,13 +3036,13 @@ public sealed class FunRoulette : MonoBehaviour
 
         // Each slot's token and label follow its stake. A slot with a detached visual always hides
         // its own renderer.
-        for (int number = 0; number < 159; number++)
+        for (int wagerIndex = 0; wagerIndex < 159; wagerIndex++)
         {
-            bool active = bets.TryGetValue(number, out double contribution) && contribution > 0d;
-            if (markers.TryGetValue(number, out GameObject marker) && marker != null)
+            bool active = bets.TryGetValue(wagerIndex, out double contribution) && contribution > 0d;
+            if (markers.TryGetValue(wagerIndex, out GameObject marker) && marker != null)
             {
                 SpriteRenderer markerTokenRenderer = marker.GetComponent<SpriteRenderer>();
-                if (detachedMarkerVisuals.TryGetValue(number, out SpriteRenderer detachedRenderer) &&
+                if (detachedMarkerVisuals.TryGetValue(wagerIndex, out SpriteRenderer detachedRenderer) &&
                     detachedRenderer != null)
                 {
                     if (markerTokenRenderer != null)
@@ -3052,7 +3052,7 @@ public sealed class FunRoulette : MonoBehaviour
                     detachedRenderer.enabled = active;
                     if (active)
                     {
-                        AlignDetachedMarkerVisual(number);
+                        AlignDetachedMarkerVisual(wagerIndex);
                     }
                 }
                 else if (markerTokenRenderer != null)
@@ -3060,7 +3060,7 @@ public sealed class FunRoulette : MonoBehaviour
                     markerTokenRenderer.enabled = active;
                 }
             }
-            if (markerLabels.TryGetValue(number, out GameObject label) && label != null)
+            if (markerLabels.TryGetValue(wagerIndex, out GameObject label) && label != null)
             {
                 label.SetActive(active);
                 SetTextObject(label, active
@@ -3106,8 +3106,8 @@ public sealed class FunRoulette : MonoBehaviour
             return;
         }
         Vector3 sum = Vector3.zero;
-        float lowestColumnEdge = 0f;
-        int firstColumns = 0;
+        float bottomEdgeSum = 0f;
+        int bottomEdgeCount = 0;
         for (int i = 0; i < numbers.Length; i++)
         {
             GameObject cell = GetVisibleNumberGlow(numbers[i]);
@@ -3121,18 +3121,18 @@ public sealed class FunRoulette : MonoBehaviour
             if (sixLine && (numbers[i] - 1) % 3 == 0)
             {
                 SpriteRenderer cellRenderer = cell.GetComponent<SpriteRenderer>();
-                lowestColumnEdge += cellRenderer != null
+                bottomEdgeSum += cellRenderer != null
                     ? cellRenderer.bounds.min.y : cell.transform.position.y;
-                firstColumns++;
+                bottomEdgeCount++;
             }
         }
 
         // Splits and corners sit at the average of the covered visible number centers.
         sum /= numbers.Length;
-        if (sixLine && firstColumns > 0)
+        if (sixLine && bottomEdgeCount > 0)
         {
             // A six-line sits on the bottom edge of the first row of its columns.
-            sum.y = lowestColumnEdge / firstColumns;
+            sum.y = bottomEdgeSum / bottomEdgeCount;
         }
         Transform visualTransform = visual.transform;
         Vector3 previousPosition = visualTransform.position;
@@ -3340,37 +3340,37 @@ public sealed class FunRoulette : MonoBehaviour
                 source.time = 0f;
             }
         }
-        SpinWheelWithoutPlugin[] wheelAnimators = FindObjectsByType<SpinWheelWithoutPlugin>(
+        SpinWheelWithoutPlugin[] legacySpinners = FindObjectsByType<SpinWheelWithoutPlugin>(
             FindObjectsInactive.Include, FindObjectsSortMode.None);
-        foreach (SpinWheelWithoutPlugin animator in wheelAnimators)
+        foreach (SpinWheelWithoutPlugin spinner in legacySpinners)
         {
-            if (animator == null || animator.gameObject.scene != gameObject.scene ||
-                animator.wheelsound == null)
+            if (spinner == null || spinner.gameObject.scene != gameObject.scene ||
+                spinner.wheelsound == null)
             {
                 continue;
             }
-            animator.wheelsound.Stop();
-            animator.wheelsound.loop = false;
-            animator.wheelsound.time = 0f;
+            spinner.wheelsound.Stop();
+            spinner.wheelsound.loop = false;
+            spinner.wheelsound.time = 0f;
         }
     }
 
     private void DisableLegacySpinner()
     {
-        SpinWheelWithoutPlugin[] wheelAnimators = FindObjectsByType<SpinWheelWithoutPlugin>(
+        SpinWheelWithoutPlugin[] legacySpinners = FindObjectsByType<SpinWheelWithoutPlugin>(
             FindObjectsInactive.Include, FindObjectsSortMode.None);
-        foreach (SpinWheelWithoutPlugin animator in wheelAnimators)
+        foreach (SpinWheelWithoutPlugin spinner in legacySpinners)
         {
-            if (animator == null || animator.gameObject.scene != gameObject.scene)
+            if (spinner == null || spinner.gameObject.scene != gameObject.scene)
             {
                 continue;
             }
-            animator.enabled = false;
-            if (animator.wheelsound != null)
+            spinner.enabled = false;
+            if (spinner.wheelsound != null)
             {
-                animator.wheelsound.Stop();
-                animator.wheelsound.playOnAwake = false;
-                animator.wheelsound.loop = false;
+                spinner.wheelsound.Stop();
+                spinner.wheelsound.playOnAwake = false;
+                spinner.wheelsound.loop = false;
             }
         }
     }
@@ -3436,8 +3436,7 @@ public sealed class FunRoulette : MonoBehaviour
         float pocketAngle = Array.IndexOf(WheelOrder, winningNumber) < 0
             ? 0f : PhysicalPocketAngle(winningNumber);
         wheelEndAngle = wheelStartAngle + 1440f; // four full turns
-        float target = NormalizeAngle(wheelEndAngle + pocketAngle);
-        ballEndAngle = target - 2160f;
+        ballEndAngle = NormalizeAngle(wheelEndAngle + pocketAngle) - 2160f;
     }
 
     private void StartDiamondAnimation()
@@ -3509,14 +3508,14 @@ public sealed class FunRoulette : MonoBehaviour
         // Example with 3 results: tiles 1–2 show "00" and tiles 3–5 show history[0..2]. With more
         // than 5 results only the last five are used.
         const int visibleTiles = 5;
-        int recoverableResults = Math.Min(visibleTiles, history.Count);
-        int firstResult = history.Count - recoverableResults;
+        int shownResults = Math.Min(visibleTiles, history.Count);
+        int firstResult = history.Count - shownResults;
         for (int tile = 0; tile < visibleTiles; tile++)
         {
             string label = "00";
-            if (tile >= visibleTiles - recoverableResults)
+            if (tile >= visibleTiles - shownResults)
             {
-                int result = firstResult + tile - (visibleTiles - recoverableResults);
+                int result = firstResult + tile - (visibleTiles - shownResults);
                 // A missing or negative number leaves the tile at "00".
                 int number = history[result]?.Value<int?>("number") ?? -1;
                 if (number >= 0)
