@@ -286,7 +286,7 @@ public class FunTargetScript : RecoveredCasinoSceneController
         // at least 5.
         bool ready = BettingWindowOpen && (
             previousBetAvailable ||
-            (!BetConfirmed && !betAcceptanceShown && HasBetAboveFive()));
+            (!BetConfirmed && !betAcceptanceShown && HasMinimumTotalBet()));
         // Both labels share the button. The click handler picks restore or send depending on
         // whether Bets is empty.
         SetText("BetOkBtnTxt", previousBetAvailable && BettingWindowOpen ? "Prev Bet" : "Bet Ok");
@@ -320,7 +320,7 @@ public class FunTargetScript : RecoveredCasinoSceneController
         if (takeGlowSprite != null || takeNormalSprite == null || takeNormalSprite.texture == null)
             return;
 
-        // The original UI atlas exposes only taken/normal states.  The unused
+        // The UI atlas exposes only taken/normal states. The unused
         // pair at X=135 serves as the direct visual blink between those states.
         var crop = new Rect(135, 78, 134, 33);
         takeGlowSprite = Sprite.Create(takeNormalSprite.texture, crop, new Vector2(0.5f, 0.5f), takeNormalSprite.pixelsPerUnit);
@@ -346,7 +346,7 @@ public class FunTargetScript : RecoveredCasinoSceneController
         nextTakeBlink = Time.unscaledTime + 0.38f;
     }
 
-    private bool HasBetAboveFive() => TotalBet >= 5d;
+    private bool HasMinimumTotalBet() => TotalBet >= 5d;
     /// <summary>
     /// Pending counts from the server payout until the take animation finishes, so input stays
     /// blocked during the balance transfer.
@@ -447,7 +447,7 @@ public class FunTargetScript : RecoveredCasinoSceneController
     {
         displayedSeconds = seconds;
         SetText(TimerObject, $"0 : {Mathf.Max(0, seconds):00}");
-        // Beep ticks 10→1 only (skip 0), only while betting is open
+        // Ticks on each new second above 0, only while betting is open
         if (BettingOpen && seconds > 0 && seconds != lastCountdownSecond)
         {
             lastCountdownSecond = seconds;
@@ -600,8 +600,8 @@ public class FunTargetScript : RecoveredCasinoSceneController
         RestorePendingWin(pending);
         if (BalanceService.Instance != null)
             Balance = BalanceService.Instance.AuthoritativeBalance;
-        bool authoritativeBetPending = pending != null && ReadPacketDouble(pending, "payout", 0d) > 0d;
-        if (authoritativeBetPending)
+        bool hasPendingPayout = pending != null && ReadPacketDouble(pending, "payout", 0d) > 0d;
+        if (hasPendingPayout)
             serverPendingPayout = ReadPacketDouble(pending, "payout", serverPendingPayout);
         // Never animate game-critical balance or pending liabilities from an HTTP
         // wallet snapshot. The V2 game ledger last-10 buffer is the visible source
@@ -625,7 +625,7 @@ public class FunTargetScript : RecoveredCasinoSceneController
 
         BettingOpen = string.Equals(phase, "betting", StringComparison.OrdinalIgnoreCase);
         if (BettingOpen && newRound)
-            ResetForNewBettingRound(authoritativeBetPending);
+            ResetForNewBettingRound(hasPendingPayout);
 
         RestoreConfirmedBet(serverBet);
         SyncCanonicalRoundTimer(state);
@@ -665,10 +665,10 @@ public class FunTargetScript : RecoveredCasinoSceneController
         serverPendingPayout = payout;
         pendingSettlementId = pending["settlementId"]?.ToString() ?? string.Empty;
         JArray values = (pending["metadata"] as JObject)?["values"] as JArray;
-        // Bet values are read as exactly ServerBetLockSeconds (10) entries, one per number 0–9. If
+        // Bet values are read as exactly 10 entries, one per number 0–9. If
         // the pending win's own metadata is shorter or absent, the last entry of "settlements" is
         // used instead.
-        if (values == null || values.Count < ServerBetLockSeconds)
+        if (values == null || values.Count < 10)
         {
             JArray settlements = pending["settlements"] as JArray;
             JObject last = settlements != null && settlements.Count > 0
@@ -676,13 +676,13 @@ public class FunTargetScript : RecoveredCasinoSceneController
                 : null;
             values = (last?["metadata"] as JObject)?["values"] as JArray;
         }
-        if (values == null || values.Count < ServerBetLockSeconds)
+        if (values == null || values.Count < 10)
             return;
         Bets.Clear();
         ClearDisplayedBetAmounts();
         // Indexes 0..9 map directly to bet numbers. Zero or negative amounts are left out of Bets,
         // so Bets.Count counts only the numbers that were staked.
-        for (int i = 0; i < ServerBetLockSeconds; i++)
+        for (int i = 0; i < 10; i++)
         {
             double amount = values[i]?.Value<double>() ?? 0d;
             if (amount <= 0d)
@@ -708,10 +708,10 @@ public class FunTargetScript : RecoveredCasinoSceneController
     {
         if (serverBet == null) return;
         JArray values = serverBet["values"] as JArray;
-        if (values == null || values.Count < ServerBetLockSeconds) return;
+        if (values == null || values.Count < 10) return;
         Bets.Clear();
         ClearDisplayedBetAmounts();
-        for (int i = 0; i < ServerBetLockSeconds; i++)
+        for (int i = 0; i < 10; i++)
         {
             double amount = values[i] == null ? 0 : values[i].Value<double>();
             if (amount <= 0) continue;
@@ -880,7 +880,7 @@ public class FunTargetScript : RecoveredCasinoSceneController
             GameObject wheel = Find("WheelClockWise");
             if (wheel != null)
                 wheel.transform.localRotation = Quaternion.Euler(0f, 0f,
-                    -36f * (number == 0 ? 0 : ServerBetLockSeconds - number));
+                    -36f * (number == 0 ? 0 : 10 - number));
         }
         else
             PromoteWinningResult(number, converted);
@@ -922,13 +922,13 @@ public class FunTargetScript : RecoveredCasinoSceneController
     {
         if (history == null)
             return;
-        var values = new List<int>(10);
+        var values = new List<int>(HistoryCount);
         for (int i = history.Count - 1; i >= 0; i--)
         {
             JToken entry = history[i];
             int number = entry?.Type == JTokenType.Integer ? entry.Value<int>() : ReadPacketInt(entry, "number", -1);
-            if (number < 0 && entry != null && int.TryParse(entry.ToString(), out int text))
-                number = text;
+            if (number < 0 && entry != null && int.TryParse(entry.ToString(), out int parsed))
+                number = parsed;
             if (number >= 0 && number <= 9)
                 values.Add(number);
         }
@@ -942,8 +942,8 @@ public class FunTargetScript : RecoveredCasinoSceneController
             if (advancedRound || values.Count == 0 || values[0] != latestWinningNumber)
                 values.Insert(0, latestWinningNumber);
         }
-        if (values.Count > 10)
-            values.RemoveRange(10, values.Count - 10);
+        if (values.Count > HistoryCount)
+            values.RemoveRange(HistoryCount, values.Count - HistoryCount);
         // A shorter list never replaces a longer rendered one, so a partial state cannot shrink
         // the strip.
         if (values.Count == 0 || (renderedHistory.Count > values.Count && renderedHistory.Count > 1))
@@ -957,9 +957,9 @@ public class FunTargetScript : RecoveredCasinoSceneController
     private void RenderHistory(IList<int> values)
     {
         renderedHistory.Clear();
-        for (int i = 0; i < values.Count && i < 10; i++)
+        for (int i = 0; i < values.Count && i < HistoryCount; i++)
             renderedHistory.Add(values[i]);
-        while (renderedHistory.Count < 10) renderedHistory.Add(0);
+        while (renderedHistory.Count < HistoryCount) renderedHistory.Add(0);
         var chronological = new List<int>(renderedHistory);
         chronological.Reverse();
         SetText("HistoryValues", string.Join("  ",
@@ -1037,7 +1037,7 @@ public class FunTargetScript : RecoveredCasinoSceneController
         if (!BettingWindowOpen && !viewerControl)
             return;
         if (objectName.StartsWith("Coin_", StringComparison.OrdinalIgnoreCase) &&
-            RecoveredCasinoSceneController.TryTrailingNumber(objectName, out int chip))
+            TryTrailingNumber(objectName, out int chip))
         {
             bool chipChanged = !Mathf.Approximately((float)SelectedChip, chip);
             SelectedChip = chip;
@@ -1069,8 +1069,7 @@ public class FunTargetScript : RecoveredCasinoSceneController
             base.HandleRecoveredClick(objectName);
             RefreshBetTargetStates();
         }
-        else if ((objectName.IndexOf("BetOkButton", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                  objectName.Equals("betOkButton", StringComparison.OrdinalIgnoreCase)) &&
+        else if (objectName.IndexOf("BetOkButton", StringComparison.OrdinalIgnoreCase) >= 0 &&
                  BettingWindowOpen && TotalBet >= 5d)
         {
             if (v2Session == null || !v2Session.IsGameRegistered || BetConfirmed)
@@ -1088,13 +1087,11 @@ public class FunTargetScript : RecoveredCasinoSceneController
                 return;
             }
             CapturePreviousBets(false);
-            JObject payload = CreateBetPayload();
-            v2Session.SendGameCommand("place-bet", payload, $"funtarget-bet-{Guid.NewGuid():N}");
+            v2Session.SendGameCommand("place-bet", CreateBetPayload(), $"funtarget-bet-{Guid.NewGuid():N}");
             betAcceptanceShown = true;
             SetText(MessageObject, "Confirming bet...");
         }
-        else if ((objectName.IndexOf("BetOkButton", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                  objectName.Equals("betOkButton", StringComparison.OrdinalIgnoreCase)) &&
+        else if (objectName.IndexOf("BetOkButton", StringComparison.OrdinalIgnoreCase) >= 0 &&
                  BettingWindowOpen && previousBetAvailable && Bets.Count == 0)
         {
             RestorePreviousBets();
@@ -1180,11 +1177,11 @@ public class FunTargetScript : RecoveredCasinoSceneController
     /// </summary>
     private void RefreshChipSelectionVisuals(int selectedChip)
     {
-        var renderers = FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None);
-        foreach (Transform target in renderers)
+        var transforms = FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+        foreach (Transform target in transforms)
         {
             if (target == null || !target.name.StartsWith("CoinsHeigh_", StringComparison.OrdinalIgnoreCase) ||
-                !RecoveredCasinoSceneController.TryTrailingNumber(target.name, out int chip))
+                !TryTrailingNumber(target.name, out int chip))
                 continue;
             SpriteRenderer renderer = target.GetComponent<SpriteRenderer>();
             if (renderer == null) continue;
@@ -1352,7 +1349,7 @@ public class FunTargetScript : RecoveredCasinoSceneController
         if (pointer != null)
             pointerRenderer = pointer.GetComponent<SpriteRenderer>();
         // A separate red X cannot obscure the arrow because the toggle still
-        // alternates between the two original arrow states. Avoid changing
+        // alternates between the two authored arrow states. Avoid changing
         // Color.white to red because a white arrow state would remain white.
         Sprite lossSprite = pointerRenderer != null ? GetPointerLossSprite(pointerRenderer) : null;
         while (blinkingWinner == winner)
@@ -1424,14 +1421,13 @@ public class FunTargetScript : RecoveredCasinoSceneController
         }
 
         // The board is rendered as multiple MultiSpriteRenderers, so this
-        // root rotation is the visible wheel/target-board rotation. Existing
-        // only because it does not carry the spot numbers.
+        // root rotation is the visible wheel/target-board rotation.
         float elapsed = 0f;
         float angle = wheel.transform.localEulerAngles.z;
 
         while (true)
         {
-            // Match the fixed 6s countdown. Begin fast, then brake into the
+            // Begin fast, then brake into the
             // authoritative authored ball face rather than running past it.
             float revealDuration = activeResultRevealDuration > 0.1f
                 ? activeResultRevealDuration
@@ -1464,7 +1460,7 @@ public class FunTargetScript : RecoveredCasinoSceneController
     {
         ResolveCenterLogo();
 
-        // The authoritative V2 packet supplies imagenumber. Keep the WEBGL bridge as a fallback, but treat it as an alias.
+        // The authoritative V2 packet supplies imagenumber.
         // The ball already contains one complete faced image. Do not stack a
         // second multiplier/emblem marker over the painted face.
         if (animatedLogo != null)
@@ -1487,24 +1483,22 @@ public class FunTargetScript : RecoveredCasinoSceneController
             return false;
         }
 
-        int resultIndex = resultFace;
-
-        if (resultIndex >= 0 && resultIndex < ballResultSprites.Length && ballResultSprites[resultIndex] != null)
+        if (resultFace >= 0 && resultFace < ballResultSprites.Length && ballResultSprites[resultFace] != null)
         {
-            staticLogoRenderer.sprite = ballResultSprites[resultIndex];
+            staticLogoRenderer.sprite = ballResultSprites[resultFace];
             if (staticLogo != null)
             {
                 staticLogo.SetActive(true);
                 SetCenterLogoVisible(staticLogo, true);
             }
 
-            Debug.Log($"[FunTarget] Ball stopped on face {resultIndex}; imagenumber={imageNumber}, number={winningNumber}.");
+            Debug.Log($"[FunTarget] Ball stopped on face {resultFace}; imagenumber={imageNumber}, number={winningNumber}.");
             ballResultApplied = true;
             return true;
         }
         else
         {
-            Debug.LogError($"[FunTarget] Missing authored ball result sprite {resultIndex}; imagenumber={imageNumber}.");
+            Debug.LogError($"[FunTarget] Missing authored ball result sprite {resultFace}; imagenumber={imageNumber}.");
         }
 
         return false;
@@ -1517,8 +1511,8 @@ public class FunTargetScript : RecoveredCasinoSceneController
     private int ResolveBallFace(int imageNumber, int winningNumber)
     {
         // imagenumber jumps by three for Amethyst, Diamond, Emerald and Ruby,
-        // so it is not an array index on current WEBGL/server packets. Faces
-        // remain 0..ballResultSprites.Length-1 if future builds use indexes.
+        // so it is not an array index on server packets. A value inside
+        // 0..ballResultSprites.Length-1 is still used directly as the face index.
         if (imageNumber >= 0 && imageNumber < ballResultSprites.Length)
             return imageNumber;
         if (winningNumber >= 0 && winningNumber <= 9 && ballResultSprites.Length >= 4)
@@ -1686,7 +1680,7 @@ public class FunTargetScript : RecoveredCasinoSceneController
         RefreshHistoryForSettledResult(packet, winningNumber);
         // Each number sits 36° apart. A number n other than 0 rotates by -36 × (10 − n), so 3
         // gives -252°, while 0 stays at 0°.
-        int wheelStep = winningNumber == 0 ? 0 : ServerBetLockSeconds - winningNumber;
+        int wheelStep = winningNumber == 0 ? 0 : 10 - winningNumber;
         GameObject wheel = Find("WheelClockWise");
         if (wheel != null)
         {
@@ -1719,13 +1713,12 @@ public class FunTargetScript : RecoveredCasinoSceneController
             SetText(TotalBetObject, "0");
             BetConfirmed = false;
         }
-        if (won && payout > 0d)
+        if (won)
             SetPendingTakePayout(payout);
         takeBlinkEnabled = payout > 0d;
         if (takeBlinkEnabled)
             nextTakeBlink = Time.unscaledTime;
-        double displayedPayout = payout;
-        SetText(WinnerObject, displayedPayout.ToString("0.##", CultureInfo.InvariantCulture));
+        SetText(WinnerObject, payout.ToString("0.##", CultureInfo.InvariantCulture));
         RefreshApprovedMessage();
     }
 

@@ -297,7 +297,6 @@ public abstract class RecoveredCasinoSceneController : MonoBehaviour
             || objectName.StartsWith("DoubleBoard_", StringComparison.OrdinalIgnoreCase)
             || objectName.StartsWith("TripleBoard_", StringComparison.OrdinalIgnoreCase)
             || objectName.StartsWith("BetButton_", StringComparison.OrdinalIgnoreCase) && objectName.IndexOf("Glow", StringComparison.OrdinalIgnoreCase) < 0
-            || objectName.Equals("betOkButton", StringComparison.OrdinalIgnoreCase)
             || objectName.IndexOf("BetOkButton", StringComparison.OrdinalIgnoreCase) >= 0
             || objectName.IndexOf("TakeButton", StringComparison.OrdinalIgnoreCase) >= 0
             || objectName.IndexOf("CancelBetButton", StringComparison.OrdinalIgnoreCase) >= 0
@@ -310,14 +309,14 @@ public abstract class RecoveredCasinoSceneController : MonoBehaviour
         if (objectName.StartsWith("Coin_", StringComparison.OrdinalIgnoreCase)
             || objectName.StartsWith("Chip_", StringComparison.OrdinalIgnoreCase))
         {
-            int chipIndex;
-            if (TryTrailingNumber(objectName, out chipIndex))
+            int chipValue;
+            if (TryTrailingNumber(objectName, out chipValue))
             {
                 // The chip value is the trailing number in the object name. Example: "Chip_100"
                 // selects a 100 chip.
-                SelectedChip = chipIndex;
+                SelectedChip = chipValue;
                 UpdateChipSelection(objectName);
-                SetText(MessageObject, "Selected " + chipIndex);
+                SetText(MessageObject, "Selected " + chipValue);
                 if (PlayButtonAudio) RecoveredGameAudio.Play(GameAudioCue.ButtonClick);
             }
         }
@@ -334,8 +333,7 @@ public abstract class RecoveredCasinoSceneController : MonoBehaviour
         {
             ClearBets();
         }
-        else if (objectName.IndexOf("BetOkButton", StringComparison.OrdinalIgnoreCase) >= 0
-            || objectName.Equals("betOkButton", StringComparison.OrdinalIgnoreCase))
+        else if (objectName.IndexOf("BetOkButton", StringComparison.OrdinalIgnoreCase) >= 0)
         {
             ConfirmBets();
         }
