@@ -58,7 +58,7 @@ public sealed class TripleFun : MonoBehaviour
     private double displayedBalance;
     private double pendingPayout;
     private double selectedChip = 10d;
-    // Target after the shared plugin has authoritatively committed the settlement.
+    // The balance the server's take result reports; the win's transfer to the score ends on it.
     private double takeTargetBalance;
     private bool confirmed;
     private bool commandPending;
@@ -453,14 +453,13 @@ public sealed class TripleFun : MonoBehaviour
 
         // After a result, Take and the BetOk button still work outside the betting window.
         // Everything else is ignored unless bets can be placed.
-        bool afterResult = takeRequested || takeTransferRoutine != null;
+        bool takeInProgress = takeRequested || takeTransferRoutine != null;
         bool isTakeClick = name.IndexOf("Take", StringComparison.OrdinalIgnoreCase) >= 0;
-        bool isBetOkClick = name.IndexOf("BetOk", StringComparison.OrdinalIgnoreCase) >= 0
-                            || name.Equals("betOkButton", StringComparison.OrdinalIgnoreCase);
-        bool afterResultBet = afterResult && isBetOkClick && phase != "betting";
-        if (!BettingWindowOpen && !isTakeClick && !afterResultBet) return;
+        bool isBetOkClick = name.IndexOf("BetOk", StringComparison.OrdinalIgnoreCase) >= 0;
+        bool betOkDuringTake = takeInProgress && isBetOkClick && phase != "betting";
+        if (!BettingWindowOpen && !isTakeClick && !betOkDuringTake) return;
         // During a spin or the zoomed result reveal, only BetOk after a take gets through.
-        if ((spinning || resultWheelZoomed) && !(afterResult && isBetOkClick)) return;
+        if ((spinning || resultWheelZoomed) && !(takeInProgress && isBetOkClick)) return;
 
         // The mouse and the first touch can report the same tap in one frame; the second report of
         // the same control is dropped.
@@ -502,8 +501,7 @@ public sealed class TripleFun : MonoBehaviour
         {
             ClearBets();
         }
-        else if (name.IndexOf("BetOk", StringComparison.OrdinalIgnoreCase) >= 0
-                 || name.Equals("betOkButton", StringComparison.OrdinalIgnoreCase))
+        else if (name.IndexOf("BetOk", StringComparison.OrdinalIgnoreCase) >= 0)
         {
             RestoreBetBoardFocus();
             // While a previous bet is on offer, the same button restores it instead of confirming.
@@ -592,10 +590,9 @@ public sealed class TripleFun : MonoBehaviour
         // Any new bet tap ends the previous-bet offer, even if the bet is then rejected below.
         previousBetAvailable = false;
         if (!BettingWindowOpen || confirmed || commandPending) return;
-        double limit = MaximumBetPerMarker;
-        // TryGetNext works out the new amount for this marker, capped at MaximumBetPerMarker; when
-        // it fails, nothing is reserved or shown.
-        if (!TripleFunBetBoard.TryGetNext(bets, index, selectedChip, limit, out double value)) return;
+        // TryGetNext works out the new amount for this marker and refuses one past
+        // MaximumBetPerMarker; when it fails, nothing is reserved or shown.
+        if (!TripleFunBetBoard.TryGetNext(bets, index, selectedChip, MaximumBetPerMarker, out double value)) return;
         if (BalanceService.Instance == null || !BalanceService.Instance.IsReady)
         {
             SetText("MessageText", "Loading balance…");
@@ -919,8 +916,8 @@ public sealed class TripleFun : MonoBehaviour
             // The server takes numbers per tier, so the tier offset (0, 1000 or 2000) is removed:
             // index 2345 goes to the triple list as 345.
             JArray target = bet.Key < 1000 ? singleBets : (bet.Key < 2000 ? doubleBets : tripleBets);
-            int wholePart = bet.Key < 1000 ? bet.Key : (bet.Key < 2000 ? bet.Key - 1000 : bet.Key - 2000);
-            target.Add(new JObject { ["number"] = wholePart, ["amount"] = bet.Value });
+            int number = bet.Key < 1000 ? bet.Key : (bet.Key < 2000 ? bet.Key - 1000 : bet.Key - 2000);
+            target.Add(new JObject { ["number"] = number, ["amount"] = bet.Value });
         }
         commandPending = true;
         session.SendGameCommand("place-bet", new JObject
@@ -1133,10 +1130,10 @@ public sealed class TripleFun : MonoBehaviour
     {
         if (serverBets == null) return false;
         JArray single = serverBets["single"] as JArray;
-        JArray tripleValue = serverBets["double"] as JArray;
-        JArray tripleHundreds = serverBets["triple"] as JArray;
-        return single != null && tripleValue != null && tripleHundreds != null
-               && (single.Count + tripleValue.Count + tripleHundreds.Count) > 0;
+        JArray doubleTier = serverBets["double"] as JArray;
+        JArray tripleTier = serverBets["triple"] as JArray;
+        return single != null && doubleTier != null && tripleTier != null
+               && (single.Count + doubleTier.Count + tripleTier.Count) > 0;
     }
 
     private void RefreshMarkerLabels()
@@ -1433,8 +1430,8 @@ public sealed class TripleFun : MonoBehaviour
         // The timer background flashes pink four times a second during seconds 15 to 11, the
         // auto-confirm band before the lock.
         bool flashingWarning = phase == "betting"
-                               && countdownSecond <= 15
-                               && countdownSecond > 10
+                               && countdownSecond <= AutoConfirmWindowSeconds
+                               && countdownSecond > ServerBetLockSeconds
                                && Mathf.FloorToInt(Time.unscaledTime * 4f) % 2 == 0;
         timerBackground.sprite = flashingWarning && timerPinkSprite != null
             ? timerPinkSprite
@@ -1822,14 +1819,13 @@ public sealed class TripleFun : MonoBehaviour
 
         for (int hundreds = 0; hundreds <= 9; hundreds++)
         {
-            int section100 = hundreds * 100;
             GameObject tab = Find("TripleBoardHundred_" + hundreds);
             if (tab == null) continue;
             if (!authoredControlScales.ContainsKey(tab.transform))
                 authoredControlScales[tab.transform] = tab.transform.localScale;
 
             Vector3 authoredScale = authoredControlScales[tab.transform];
-            bool selected = section100 == selectedTripleHundreds;
+            bool selected = hundreds * 100 == selectedTripleHundreds;
             tab.transform.localScale = authoredScale * (selected ? 1.08f : 1f);
             SpriteRenderer img = tab.GetComponentInChildren<SpriteRenderer>(true);
             if (img != null)
@@ -1909,20 +1905,20 @@ public sealed class TripleFun : MonoBehaviour
         {
             // The walk goes up from the hit collider to the nearest ancestor named as a control,
             // so child art still resolves to its button.
-            for (Transform transform = hit.collider?.transform; transform != null; transform = transform.parent)
+            for (Transform node = hit.collider?.transform; node != null; node = node.parent)
             {
-                if (!IsControl(transform.name)) continue;
-                AddControlCandidate(candidates, transform.name);
+                if (!IsControl(node.name)) continue;
+                AddControlCandidate(candidates, node.name);
                 break;
             }
         }
 
         foreach (RaycastHit2D hit2D in Physics2D.GetRayIntersectionAll(ray, Mathf.Infinity))
         {
-            for (Transform transform = hit2D.collider?.transform; transform != null; transform = transform.parent)
+            for (Transform node = hit2D.collider?.transform; node != null; node = node.parent)
             {
-                if (!IsControl(transform.name)) continue;
-                AddControlCandidate(candidates, transform.name);
+                if (!IsControl(node.name)) continue;
+                AddControlCandidate(candidates, node.name);
                 break;
             }
         }
@@ -1934,12 +1930,12 @@ public sealed class TripleFun : MonoBehaviour
             EventSystem.current.RaycastAll(data, results);
             foreach (RaycastResult result in results)
             {
-                for (Transform transform = result.gameObject != null ? result.gameObject.transform : null;
-                     transform != null;
-                     transform = transform.parent)
+                for (Transform node = result.gameObject != null ? result.gameObject.transform : null;
+                     node != null;
+                     node = node.parent)
                 {
-                    if (!IsControl(transform.name)) continue;
-                    AddControlCandidate(candidates, transform.name);
+                    if (!IsControl(node.name)) continue;
+                    AddControlCandidate(candidates, node.name);
                     break;
                 }
             }
@@ -1985,7 +1981,6 @@ public sealed class TripleFun : MonoBehaviour
                || name.IndexOf("Exit", StringComparison.OrdinalIgnoreCase) >= 0
                || name.IndexOf("Cancel", StringComparison.OrdinalIgnoreCase) >= 0
                || name.IndexOf("BetOk", StringComparison.OrdinalIgnoreCase) >= 0
-               || name.Equals("betOkButton", StringComparison.OrdinalIgnoreCase)
                || name.IndexOf("Take", StringComparison.OrdinalIgnoreCase) >= 0;
     }
 

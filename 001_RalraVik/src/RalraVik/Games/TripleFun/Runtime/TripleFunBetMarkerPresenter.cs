@@ -180,8 +180,7 @@ namespace RalraVik.Games.TripleFun.Runtime
                 Transform holder = marker.parent != null ? marker.parent.Find("BetMarkerBackground") : null;
                 if (holder == null && marker.parent != null)
                 {
-                    GameObject helperObject = new GameObject("BetMarkerBackground");
-                    holder = helperObject.transform;
+                    holder = new GameObject("BetMarkerBackground").transform;
                     holder.SetParent(marker.parent, false);
                 }
 
@@ -231,12 +230,12 @@ namespace RalraVik.Games.TripleFun.Runtime
             // For triple bets only (betIndex - 2000) % 2 feeds the colour choice, so parity
             // alternates with the index itself. Even numbers get the blue sprite and odd numbers
             // get red.
-            int outsideNumber = betIndex < 1000
+            int colorNumber = betIndex < 1000
                 ? betIndex
                 : betIndex < 2000
                     ? betIndex - 1000
                     : (betIndex - 2000) % 2;
-            background.sprite = outsideNumber % 2 == 0 ? blueBackground : redBackground;
+            background.sprite = colorNumber % 2 == 0 ? blueBackground : redBackground;
             // With no sprite assigned, the renderer stays disabled even when visible is requested.
             background.enabled = visible && background.sprite != null;
 
@@ -377,7 +376,7 @@ namespace RalraVik.Games.TripleFun.Runtime
                 if (child.name.IndexOf("Bet_", StringComparison.OrdinalIgnoreCase) >= 0
                     || child.name.IndexOf("BoardBet", StringComparison.OrdinalIgnoreCase) >= 0
                     || child.GetComponent<TextMesh>() != null
-                    || child.GetComponent<TMPro.TMP_Text>() != null)
+                    || child.GetComponent<TMP_Text>() != null)
                 {
                     return child;
                 }
@@ -393,7 +392,7 @@ namespace RalraVik.Games.TripleFun.Runtime
                 return;
             }
 
-            TMPro.TMP_Text[] tmpTexts = target.GetComponentsInChildren<TMPro.TMP_Text>(true);
+            TMP_Text[] tmpTexts = target.GetComponentsInChildren<TMP_Text>(true);
             for (int index = 0; index < tmpTexts.Length; index++)
             {
                 // Inactive or disabled text objects are re-enabled, because Hide deactivates the
