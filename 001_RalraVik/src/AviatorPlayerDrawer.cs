@@ -227,8 +227,8 @@ public sealed class AviatorPlayerDrawer : MonoBehaviour
                 // The distance is 1 at both ends and 0 in the middle. The ends take the left
                 // colour and the centre the right colour.
                 float distance = Mathf.Abs((x / 127f) * 2f - 1f);
-                float edge = Mathf.SmoothStep(1f, 0f, distance);
-                Color pixel = Color.Lerp(left, right, edge);
+                float centerWeight = Mathf.SmoothStep(1f, 0f, distance);
+                Color pixel = Color.Lerp(left, right, centerWeight);
                 texture.SetPixel(x, 0, pixel);
                 texture.SetPixel(x, 1, pixel);
             }

@@ -57,10 +57,10 @@ public sealed class AviatorReconstructedView : MonoBehaviour
             // are read after the font change, so both the normal and crash styling use the
             // replacement font.
             originalMultiplierFont = multiplierText.font;
-            var crashFont = Resources.Load<TMP_FontAsset>("Fonts & Materials/Roboto-Bold SDF");
-            if (crashFont != null)
+            var multiplierFont = Resources.Load<TMP_FontAsset>("Fonts & Materials/Roboto-Bold SDF");
+            if (multiplierFont != null)
             {
-                multiplierText.font = crashFont;
+                multiplierText.font = multiplierFont;
             }
             else
             {
@@ -176,7 +176,7 @@ public sealed class AviatorReconstructedView : MonoBehaviour
 
     public void ShowRoundOver(float multiplier)
     {
-        // The old immediate summary must not conceal the next countdown.
+        // The round-over view hides the countdown; ShowCountdown brings it back.
         if (countdownShade != null) countdownShade.gameObject.SetActive(false);
         if (countdownGroup != null) countdownGroup.SetActive(false);
         if (flightGroup != null) flightGroup.SetActive(true);
@@ -349,9 +349,9 @@ public sealed class AviatorReconstructedView : MonoBehaviour
         // Any id other than "right", including null, maps to the left panel.
         string targetName = string.Equals(panelId, "right", StringComparison.OrdinalIgnoreCase)
             ? "Right Betting Panel" : "Left Betting Panel";
-        // FindObjectsByType only queries Scene objects. Unlike the older
-        // GameObject.Find path, it does not emit "GameObject not found" while
-        // scanning a prefab/reconstructed instance that is not scene-resident.
+        // FindObjectsByType only queries Scene objects. Unlike
+        // GameObject.Find, it does not emit "GameObject not found" while
+        // scanning a prefab instance that is not scene-resident.
         foreach (var candidate in UnityEngine.Object.FindObjectsByType<RectTransform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
         {
             // The first name match is returned. With duplicate panel names, which one that is

@@ -164,8 +164,7 @@ public class Bingo : MonoBehaviour
         System.Array.Sort(hits, (left, right) => left.distance.CompareTo(right.distance));
         foreach (var hit in hits)
         {
-            Transform current = hit.transform;
-            if (HandleClickedTransform(current))
+            if (HandleClickedTransform(hit.transform))
             {
                 return;
             }
@@ -470,7 +469,7 @@ public class Bingo : MonoBehaviour
             return false;
         }
 
-        string name = hitTransform.name;
+        string name;
         // Walks from the hit object up through its parents and acts on the first name that
         // matches. Order matters: a name containing both "start" and "take" triggers Start.
         // BetButton objects return false so their own input target handles the tap and the loop
@@ -614,8 +613,8 @@ public class Bingo : MonoBehaviour
                 }
 
                 var responseRoot = JObject.Parse(request.downloadHandler.text);
-                var betsJson = responseRoot.ToObject<BingoBetPlacedResponse>();
-                if (betsJson == null || betsJson.data == null)
+                var betResponse = responseRoot.ToObject<BingoBetPlacedResponse>();
+                if (betResponse == null || betResponse.data == null)
                 {
                     roundInProgress = false;
                     state = BingoState.RequestFailed;
@@ -625,7 +624,7 @@ public class Bingo : MonoBehaviour
                     yield break;
                 }
 
-                lastDrawnNumbers = betsJson.data.bingo ?? new List<int>();
+                lastDrawnNumbers = betResponse.data.bingo ?? new List<int>();
                 // Six values are required: five numbers plus the multiplier flag. Fewer fails the
                 // round and releases the reservation.
                 if (lastDrawnNumbers.Count < 6)
@@ -643,15 +642,15 @@ public class Bingo : MonoBehaviour
                 // here so lastDrawnNumbers holds only the five drawn numbers from this point on.
                 multiplier = lastDrawnNumbers[5] == 2 ? 2 : 1;
                 lastDrawnNumbers = lastDrawnNumbers.Take(5).ToList();
-                cachedWinAmount = Mathf.Max(0, betsJson.data.win_amount);
+                cachedWinAmount = Mathf.Max(0, betResponse.data.win_amount);
                 // Presence of a "point" key, at either nesting level, decides whether the server
                 // reported a new balance. A point of zero still counts as reported, which is why
                 // the raw JSON is checked instead of the deserialized value.
-                bool changedBalance = responseRoot["data"]?["point"] != null || responseRoot["point"] != null;
-                cachedBalance = changedBalance
-                    ? Mathf.Max(0f, betsJson.data.point)
+                bool balanceReported = responseRoot["data"]?["point"] != null || responseRoot["point"] != null;
+                cachedBalance = balanceReported
+                    ? Mathf.Max(0f, betResponse.data.point)
                     : Mathf.Max(0f, (float)RalraVikGlobals.Balance);
-                winningCells = betsJson.data.winning_cells ?? new List<string>();
+                winningCells = betResponse.data.winning_cells ?? new List<string>();
                 // The round id is cleared only after a parsed, complete result, so retries and a
                 // later resubmit after failure reuse the same id.
                 activeBetRoundId = null;
@@ -660,7 +659,7 @@ public class Bingo : MonoBehaviour
                 // With a reported balance the reservation is committed at that value; without one
                 // it is committed as is and a balance refresh is requested so the wallet catches
                 // up.
-                if (changedBalance)
+                if (balanceReported)
                 {
                     BalanceService.Instance?.CommitReservation("2", "round", cachedBalance);
                 }
@@ -1066,9 +1065,9 @@ public class Bingo : MonoBehaviour
         }
 
         int totalBet = betAmounts.Sum();
-        bool hasReservedBet = canBet && totalBet >= 5;
+        bool canStart = canBet && totalBet >= 5;
         bool hasActiveChoice = state == BingoState.AwaitingDoubleUpOrTake && cachedWinAmount > 0;
-        animationHandler?.SetActionGlowState(hasReservedBet, hasActiveChoice, hasActiveChoice, hasActiveChoice);
+        animationHandler?.SetActionGlowState(canStart, hasActiveChoice, hasActiveChoice, hasActiveChoice);
     }
 
     private void ClearResultUI()
@@ -1145,7 +1144,6 @@ public class Bingo : MonoBehaviour
             return string.Empty;
         }
 
-        value = value.Trim();
         return value.Trim();
     }
 

@@ -123,11 +123,11 @@ public abstract class RecoveredLegacyVisualController : MonoBehaviour
             Collider[] colliders = roots[r].GetComponentsInChildren<Collider>(true);
             for (int c = 0; c < colliders.Length; c++)
             {
-                string name = colliders[c].gameObject.name;
+                string colliderName = colliders[c].gameObject.name;
                 // Any collider whose object name contains "exit" or "close" in any case counts, so
                 // names like "CloseButton" or "btnExit" match. The list is built once in Start;
                 // colliders created later are never added.
-                if (ContainsIgnoreCase(name, "exit") || ContainsIgnoreCase(name, "close"))
+                if (ContainsIgnoreCase(colliderName, "exit") || ContainsIgnoreCase(colliderName, "close"))
                 {
                     exitColliders.Add(colliders[c]);
                 }
@@ -136,8 +136,8 @@ public abstract class RecoveredLegacyVisualController : MonoBehaviour
             Collider2D[] colliders2D = roots[r].GetComponentsInChildren<Collider2D>(true);
             for (int c = 0; c < colliders2D.Length; c++)
             {
-                string name = colliders2D[c].gameObject.name;
-                if (ContainsIgnoreCase(name, "exit") || ContainsIgnoreCase(name, "close"))
+                string colliderName = colliders2D[c].gameObject.name;
+                if (ContainsIgnoreCase(colliderName, "exit") || ContainsIgnoreCase(colliderName, "close"))
                 {
                     exitColliders2D.Add(colliders2D[c]);
                 }

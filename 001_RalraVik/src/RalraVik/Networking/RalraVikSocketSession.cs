@@ -11,7 +11,7 @@ using UnityEngine.SceneManagement;
 namespace RalraVik.Networking
 {
     /// <summary>
-    /// App-scoped, authenticated replacement for raw component.On(...) globals.
+    /// App-scoped, authenticated socket session shared by every scene.
     /// Global authentication is reused across scenes; each game is registered and
     /// deregistered with its current SocketIO.SocketIOComponent instance.
     /// </summary>

@@ -248,7 +248,7 @@ namespace RalraVik.Audio
             // A scene containing a behaviour whose direct base type is named
             // RecoveredCasinoSceneController handles its own socket audio, so round events are not
             // bound here and cues do not play twice.
-            bool hasRecoveredController = false;
+            bool hasCasinoSceneController = false;
             MonoBehaviour[] behaviours = FindObjectsByType<MonoBehaviour>(FindObjectsInactive.Include, FindObjectsSortMode.None);
             for (int i = 0; i < behaviours.Length; i++)
             {
@@ -256,16 +256,16 @@ namespace RalraVik.Audio
                     behaviours[i].GetType().BaseType != null &&
                     behaviours[i].GetType().BaseType.Name == "RecoveredCasinoSceneController")
                 {
-                    hasRecoveredController = true;
+                    hasCasinoSceneController = true;
                     break;
                 }
             }
 
             // Roulette and TripleFun scenes also skip socket binding even when their profile asks
             // for it.
-            bool usesOriginalSocketDispatcher = string.Equals(profileName, "Roulette", StringComparison.OrdinalIgnoreCase) ||
-                                                string.Equals(profileName, "TripleFun", StringComparison.OrdinalIgnoreCase);
-            if (profile.useSocketRoundEvents && !hasRecoveredController && !usesOriginalSocketDispatcher)
+            bool playsOwnRoundCues = string.Equals(profileName, "Roulette", StringComparison.OrdinalIgnoreCase) ||
+                                     string.Equals(profileName, "TripleFun", StringComparison.OrdinalIgnoreCase);
+            if (profile.useSocketRoundEvents && !hasCasinoSceneController && !playsOwnRoundCues)
                 socketBinding = StartCoroutine(BindSocketWhenReady());
         }
 

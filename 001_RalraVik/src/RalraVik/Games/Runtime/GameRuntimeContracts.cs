@@ -138,8 +138,8 @@ namespace RalraVik.Games.Runtime
         {
             // Delay eases from 0.14s toward 0.018s as progress rises and is then divided by 3. At
             // progress 0 the delay is about 0.047s.
-            float startDelay = Mathf.Lerp(0.14f, 0.018f, 1f - Mathf.Exp(-4.2f * progress));
-            return startDelay / VisualSpeedMultiplier;
+            float easedDelay = Mathf.Lerp(0.14f, 0.018f, 1f - Mathf.Exp(-4.2f * progress));
+            return easedDelay / VisualSpeedMultiplier;
         }
 
         public static bool HasTimeRemaining(float startedAt)

@@ -71,7 +71,7 @@ namespace RalraVik.Games.SevenUpDownCards {
         }
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
-        private static void InstallForOriginalScene() {
+        private static void InstallForSevenUpDownScene() {
             // The controller installs itself only in the scene with this name, and only when none
             // exists yet. It attaches to "Main" when that object is present.
             // The hook runs only after the first scene, so a later load of the scene (from the lobby)
@@ -82,7 +82,7 @@ namespace RalraVik.Games.SevenUpDownCards {
             GameObject owner = GameObject.Find("Main") ?? new GameObject("SUD Runtime");
             owner.AddComponent<SudCardGameController>();
         }
-        private static void InstallOnSceneLoaded(Scene scene, LoadSceneMode mode) { InstallForOriginalScene(); }
+        private static void InstallOnSceneLoaded(Scene scene, LoadSceneMode mode) { InstallForSevenUpDownScene(); }
         public void ConfigureVisualAssets(Sprite back, Sprite joker, Sprite[] faces, Sprite chipNormal, Sprite chipGlow, Sprite chipDisabled, Sprite actionNormal, Sprite actionGlow, Sprite actionSelected, Sprite actionDisabled, Sprite cancelNormal, Sprite cancelGlow, Sprite cancelDisabled, Sprite timerNormal, Sprite timerGlowValue, Sprite timerRed, Texture2D loader) {
             cardBackSprite=back; jokerSprite=joker; cardFaceSprites=faces??new Sprite[52];
             chipNormalSprite=chipNormal; chipGlowSprite=chipGlow; chipDisabledSprite=chipDisabled;
@@ -492,9 +492,9 @@ namespace RalraVik.Games.SevenUpDownCards {
                 // Chips pulse only while a fresh bet can start, with no wager yet and the main row
                 // fully expanded. Once a wager exists, the chip last used shows the disabled
                 // sprite.
-                bool current = CanPlaceBet() && !commandPending && wager <= 0 && enabled && expanded;
+                bool canPulse = CanPlaceBet() && !commandPending && wager <= 0 && enabled && expanded;
                 bool existingBet = wager > 0;
-                chipImages[i].sprite = current
+                chipImages[i].sprite = canPulse
                     ? bright ? chipGlowSprite ?? chipNormalSprite ?? chipImages[i].sprite : chipNormalSprite ?? chipImages[i].sprite
                     : existingBet
                         ? i == selectedChipIndex ? chipDisabledSprite ?? chipNormalSprite ?? chipImages[i].sprite : chipNormalSprite ?? chipImages[i].sprite
@@ -514,8 +514,8 @@ namespace RalraVik.Games.SevenUpDownCards {
 
         private void UpdateBetLayout() {
             bool actionWindowOpen = IsNextCardActionWindowOpen();
-            string canceledChoice = Read(latestState?["play"] as JObject, "status");
-            bool currentInitialBet = canceledChoice == "bet-confirmed" || canceledChoice == "debit-pending";
+            string playStatus = Read(latestState?["play"] as JObject, "status");
+            bool currentInitialBet = playStatus == "bet-confirmed" || playStatus == "debit-pending";
             bool existingBetActions = Available("take") && (Available("up") || Available("down"));
             // The zoomed row opens for an unconfirmed wager that is being built or sent, or when
             // the server offers take together with up or down. It stays closed once the initial
@@ -523,10 +523,10 @@ namespace RalraVik.Games.SevenUpDownCards {
             bool expanded = actionWindowOpen && ((wager > 0 && (CanPlaceBet() || commandPending) && !currentInitialBet) || existingBetActions);
             bool expandMainRow = actionWindowOpen && (CanPlaceBet() || currentInitialBet || existingBetActions || (commandPending && wager > 0));
             if (wagerContainer != null) {
-                float height = expandMainRow ? 1f : .62f;
+                float scale = expandMainRow ? 1f : .62f;
                 // This is frame-rate-independent exponential smoothing toward the target scale,
                 // about 12 per second.
-                wagerContainer.localScale = Vector3.Lerp(wagerContainer.localScale, new Vector3(height, height, 1f), 1f - Mathf.Exp(-12f * Time.unscaledDeltaTime));
+                wagerContainer.localScale = Vector3.Lerp(wagerContainer.localScale, new Vector3(scale, scale, 1f), 1f - Mathf.Exp(-12f * Time.unscaledDeltaTime));
             }
             AnimateZoomedActions(expanded);
             bool showCancel = actionWindowOpen && CanPlaceBet() && wager > 0 && !currentInitialBet;
@@ -671,8 +671,8 @@ namespace RalraVik.Games.SevenUpDownCards {
             // This runs only once. The session handles leaving when one exists, and only without a
             // session is the lobby scene loaded directly.
             if(leavingToLobby)return; leavingToLobby=true; RalraVik.Audio.RecoveredGameAudio.Play(RalraVik.Audio.GameAudioCue.Cancel, 1f); if(exitButton!=null)exitButton.interactable=false;
-            RalraVikSocketSession manager=session??RalraVikSocketSession.Instance;
-            if(manager != null) manager.LeaveToLobby();
+            RalraVikSocketSession activeSession=session??RalraVikSocketSession.Instance;
+            if(activeSession != null) activeSession.LeaveToLobby();
             else SceneManager.LoadScene("02_MainLobby");
         }
         /// <summary>
