@@ -28,13 +28,13 @@ namespace Shared
         public Vector3 target;
         public Chip chip;
         public Spot spot;
-        /// <summary>
-        /// Chip values equal their face amounts, so casting a Chip to int gives the amount, for
-        /// example Chip500 is 500.
-        /// </summary>
         public int spawnNo;
     }
     
+    /// <summary>
+    /// Chip values equal their face amounts, so casting a Chip to int gives the amount, for
+    /// example Chip500 is 500.
+    /// </summary>
     public enum Chip 
     {
         Chip10 = 10,
@@ -50,11 +50,11 @@ namespace Shared
         Chip10000 = 10000
     }
 
+    /// <summary>
+    /// Spot values 0 to 2 run left to right.
+    /// </summary>
     public enum Spot 
     {
-        /// <summary>
-        /// Spot values 0 to 2 run left to right.
-        /// </summary>
         left = 0,
         middle = 1,
         right = 2,

@@ -701,10 +701,11 @@ namespace RalraVik.Games.SevenUpDownCards {
         private static JObject Parse(SocketIOEvent e){return GamePacketReader.ParseOrNull(e);}
         private static JObject Payload(SocketIOEvent e){return Parse(e)?["payload"] as JObject;}
         private static string Read(JObject data,string key,string fallback=""){return GamePacketReader.ReadString(data?[key],fallback);}
+        private static int ReadInt(JObject data,string key,int fallback=0){return GamePacketReader.ReadInt(data?[key],fallback);}
         /// <summary>
         /// A missing or null value reads as false.
         /// </summary>
-        private static int ReadInt(JObject data,string key,int fallback=0){return GamePacketReader.ReadInt(data?[key],fallback);}        private static bool ReadBool(JObject data,string key){return data?[key]?.Value<bool?>()??false;}
+        private static bool ReadBool(JObject data,string key){return data?[key]?.Value<bool?>()??false;}
         private static long ReadLong(JObject data,string key,long fallback){return GamePacketReader.ReadLong(data?[key],fallback);}        private static double ReadDouble(JObject data,string key,double fallback){return GamePacketReader.ReadDouble(data?[key],fallback);}
         /// <summary>
         /// The frame offsets are in pixels and are divided by the 256×128 sheet size. Each frame is
