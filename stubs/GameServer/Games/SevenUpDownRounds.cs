@@ -317,7 +317,6 @@ namespace GameServer
             connection.Emit("game:state", new JObject { ["gameId"] = GameId, ["payload"] = State(connection.Token) });
         }
 
-
         private static long Now()
         {
             return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
